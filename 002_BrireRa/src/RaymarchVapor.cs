@@ -196,7 +196,7 @@ namespace BrireRa
             for (int i = 0; i < v.parts.Count; i++)
             {
                 var p = v.parts[i];
-                if (p.FindModuleImplementing<ModuleLiftingSurface>() != null
+                if (WingtipVortex.IsAeroSurface(p)
                     || p.FindModuleImplementing<ModuleCommand>() != null
                     || IsFlag(p))
                     s += p.flightID * 2654435761u;

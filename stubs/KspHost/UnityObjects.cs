@@ -184,6 +184,8 @@ namespace UnityEngine
     public class Shader : Object
     {
         public bool isSupported = true;
+        /// <summary>The game's own shader of that name; the stand-in makes one that only carries the name.</summary>
+        public static Shader Find(string name) => new Shader { name = name };
     }
 
     /// <summary>Reads a placeholder bundle: a text file naming the shaders it holds, one per line.</summary>
