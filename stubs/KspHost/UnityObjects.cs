@@ -151,8 +151,11 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public int[] triangles = new int[0];
+        Vector3[] vertexData = new Vector3[0];
+        int[] triangleData = new int[0];
+        // As in Unity, reading either gives a copy, so changing it leaves the mesh as it is.
+        public Vector3[] vertices { get { return (Vector3[])vertexData.Clone(); } set { vertexData = (Vector3[])value.Clone(); } }
+        public int[] triangles { get { return (int[])triangleData.Clone(); } set { triangleData = (int[])value.Clone(); } }
         public bool isReadable = true;
     }
 
