@@ -84,37 +84,16 @@ namespace BrireRa
         }
 
         /// <summary>
-        /// The box round the part's own visible meshes, with the outline of its thinnest side.
-        /// The same meshes CraftMeshes reads: no engine plumes, no other part's renderers.
-        /// Null when the part has none.
+        /// The box round the part's own visible meshes, as CraftMeshes reads them, with the
+        /// outline of its thinnest side. Null when the part has none.
         /// </summary>
         public static Box GetBox(Part part)
         {
             if (part == null) return null;
             Transform t = part.transform;
             var pts = new List<Vector3>();
-            foreach (Renderer r in part.GetComponentsInChildren<Renderer>(false))
-            {
-                if (!r.enabled || r.GetComponentInParent<Part>() != part) continue;
-                if (r.sharedMaterial != null && r.sharedMaterial.shader != null && r.sharedMaterial.shader.name.StartsWith("Waterfall")) continue; // engine plumes
-                var skin = r as SkinnedMeshRenderer;
-                var filter = r.GetComponent<MeshFilter>();
-                Mesh mesh = skin != null ? skin.sharedMesh : r is MeshRenderer && filter != null ? filter.sharedMesh : null;
-                if (mesh == null || skin == null && !mesh.isReadable) continue;
-                if (skin == null)
-                {
-                    foreach (Vector3 p in mesh.vertices) pts.Add(t.InverseTransformPoint(r.transform.TransformPoint(p)));
-                    continue;
-                }
-                // Baked positions already carry the renderer's scale.
-                var baked = new Mesh();
-                try
-                {
-                    skin.BakeMesh(baked);
-                    foreach (Vector3 p in baked.vertices) pts.Add(t.InverseTransformPoint(r.transform.position + r.transform.rotation * p));
-                }
-                finally { UnityEngine.Object.Destroy(baked); }
-            }
+            foreach (CraftMeshes.Surface surface in CraftMeshes.ReadPart(part))
+                foreach (Vector3 w in surface.Vertices) pts.Add(t.InverseTransformPoint(w));
             if (pts.Count == 0) return null;
 
             Vector3 lo = Vector3.positiveInfinity, hi = Vector3.negativeInfinity;
@@ -139,11 +118,12 @@ namespace BrireRa
             box.u = Axis(ui);
             box.v = Axis(vi);
 
-            var flat = new List<Vector2>(pts.Count);
+            // In the plane's (u, v) as (x, z), the plan view RaymarchVapor.HullXZ takes.
+            var flat = new List<Vector3>(pts.Count);
             foreach (Vector3 p in pts)
             {
                 Vector3 d = Vector3.Scale(p - box.center, scale);
-                flat.Add(new Vector2(d[ui], d[vi]));
+                flat.Add(new Vector3(d[ui], 0f, d[vi]));
             }
             box.planform = Outline(flat, size[ni]);
             return box;
@@ -154,9 +134,9 @@ namespace BrireRa
             return i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward;
         }
 
-        static Planform Outline(List<Vector2> flat, float thickness)
+        static Planform Outline(List<Vector3> flat, float thickness)
         {
-            Vector2[] hull = Hull(flat);
+            Vector2[] hull = RaymarchVapor.HullXZ(flat).ConvertAll(p => new Vector2(p.x, p.z)).ToArray();
             var pf = new Planform { hull = hull, thickness = thickness };
             if (hull.Length == 0) { pf.samples = new Vector2[0]; pf.sampleShare = new float[0]; return pf; }
             Vector2 lo = hull[0], hi = hull[0];
@@ -181,32 +161,6 @@ namespace BrireRa
             pf.sampleShare = new float[samples.Count];
             for (int i = 0; i < samples.Count; i++) pf.sampleShare[i] = 1f;
             return pf;
-        }
-
-        // Monotone chain, anticlockwise; collinear and repeated points drop out.
-        static Vector2[] Hull(List<Vector2> points)
-        {
-            var sorted = new List<Vector2>(points);
-            sorted.Sort((p, q) => p.x != q.x ? p.x.CompareTo(q.x) : p.y.CompareTo(q.y));
-            if (sorted.Count < 3) return sorted.ToArray();
-            var h = new List<Vector2>();
-            for (int pass = 0; pass < 2; pass++)
-            {
-                int start = h.Count;
-                for (int i = 0; i < sorted.Count; i++)
-                {
-                    Vector2 p = pass == 0 ? sorted[i] : sorted[sorted.Count - 1 - i];
-                    while (h.Count >= start + 2)
-                    {
-                        Vector2 a = h[h.Count - 2], b = h[h.Count - 1];
-                        if ((b.x - a.x) * (p.y - a.y) - (b.y - a.y) * (p.x - a.x) > 1e-6f) break;
-                        h.RemoveAt(h.Count - 1);
-                    }
-                    h.Add(p);
-                }
-                h.RemoveAt(h.Count - 1);
-            }
-            return h.ToArray();
         }
     }
 }

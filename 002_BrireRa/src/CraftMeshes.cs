@@ -136,59 +136,68 @@ namespace BrireRa
             {
                 if (BDArmoryCraft.IsWingStore(part, up)) { continue; }
 
-                foreach (var renderer in part.GetComponentsInChildren<Renderer>(false))
+                foreach (var surface in ReadPart(part)) { yield return surface; }
+            }
+        }
+
+        /// <summary>
+        /// One part's own readable surfaces in world space, with Read's skips other than wing
+        /// stores.
+        /// </summary>
+        public static IEnumerable<Surface> ReadPart(Part part)
+        {
+            foreach (var renderer in part.GetComponentsInChildren<Renderer>(false))
+            {
+                if (!renderer.enabled) { continue; }
+
+                // GetComponentsInChildren also returns renderers of child parts. Only the
+                // renderers this part owns are accepted, so nothing is counted twice.
+                if (renderer.GetComponentInParent<Part>() != part) { continue; }
+
+                if (renderer.sharedMaterial != null && renderer.sharedMaterial.shader != null && renderer.sharedMaterial.shader.name.StartsWith("Waterfall")) { continue; } // engine plumes
+
+                var skin = renderer as SkinnedMeshRenderer;
+                var filter = renderer.GetComponent<MeshFilter>();
+                Mesh mesh = skin != null ? skin.sharedMesh : renderer is MeshRenderer && filter != null ? filter.sharedMesh : null;
+
+                if (mesh == null || skin == null && !mesh.isReadable) { continue; }
+
+                // A skinned mesh is read through BakeMesh() into a temporary mesh.
+                Mesh baked = null;
+                Vector3[] vertices;
+                int[] triangles;
+
+                // The yield stays outside this try, so the temporary mesh is destroyed before
+                // each surface is handed out.
+                try
                 {
-                    if (!renderer.enabled) { continue; }
-
-                    // GetComponentsInChildren also returns renderers of child parts. Only the
-                    // renderers this part owns are accepted, so nothing is counted twice.
-                    if (renderer.GetComponentInParent<Part>() != part) { continue; }
-
-                    if (renderer.sharedMaterial != null && renderer.sharedMaterial.shader != null && renderer.sharedMaterial.shader.name.StartsWith("Waterfall")) { continue; } // engine plumes
-
-                    var skin = renderer as SkinnedMeshRenderer;
-                    var filter = renderer.GetComponent<MeshFilter>();
-                    Mesh mesh = skin != null ? skin.sharedMesh : renderer is MeshRenderer && filter != null ? filter.sharedMesh : null;
-
-                    if (mesh == null || skin == null && !mesh.isReadable) { continue; }
-
-                    // A skinned mesh is read through BakeMesh() into a temporary mesh.
-                    Mesh baked = null;
-                    Vector3[] vertices;
-                    int[] triangles;
-
-                    // The yield stays outside this try, so the temporary mesh is destroyed before
-                    // each surface is handed out.
-                    try
+                    if (skin != null)
                     {
-                        if (skin != null)
-                        {
-                            baked = new Mesh();
-                            skin.BakeMesh(baked);
-                            mesh = baked;
-                        }
-
-                        // Mesh.vertices returns a copy, so the in-place transform below leaves the
-                        // shared mesh untouched.
-                        vertices = mesh.vertices;
-                        triangles = mesh.triangles;
-
-                        // Baked vertices already carry the renderer's scale, so only rotation
-                        // and position are applied to them.
-                        for (int i = 0; i < vertices.Length; i++)
-                        {
-                            vertices[i] = skin != null
-                                ? renderer.transform.position + renderer.transform.rotation * vertices[i]
-                                : renderer.transform.TransformPoint(vertices[i]);
-                        }
-                    }
-                    finally
-                    {
-                        if (baked != null) { UnityEngine.Object.Destroy(baked); }
+                        baked = new Mesh();
+                        skin.BakeMesh(baked);
+                        mesh = baked;
                     }
 
-                    yield return new Surface { Vertices = vertices, Triangles = triangles, Owner = part, Name = renderer.name };
+                    // Mesh.vertices returns a copy, so the in-place transform below leaves the
+                    // shared mesh untouched.
+                    vertices = mesh.vertices;
+                    triangles = mesh.triangles;
+
+                    // Baked vertices already carry the renderer's scale, so only rotation
+                    // and position are applied to them.
+                    for (int i = 0; i < vertices.Length; i++)
+                    {
+                        vertices[i] = skin != null
+                            ? renderer.transform.position + renderer.transform.rotation * vertices[i]
+                            : renderer.transform.TransformPoint(vertices[i]);
+                    }
                 }
+                finally
+                {
+                    if (baked != null) { UnityEngine.Object.Destroy(baked); }
+                }
+
+                yield return new Surface { Vertices = vertices, Triangles = triangles, Owner = part, Name = renderer.name };
             }
         }
 

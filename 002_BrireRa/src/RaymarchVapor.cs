@@ -1008,7 +1008,7 @@ namespace BrireRa
         }
 
         // Cross-product monotone chain, plan view.
-        static List<Vector3> HullXZ(List<Vector3> points)
+        internal static List<Vector3> HullXZ(List<Vector3> points)
         {
             var sorted = new List<Vector3>(points);
             sorted.Sort((a, b) => a.x != b.x ? a.x.CompareTo(b.x) : a.z.CompareTo(b.z));
