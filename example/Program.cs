@@ -110,7 +110,7 @@ static class Program
         switch (f)
         {
             case 5: Say("player clicks the Vortex Gain launcher button"); button?.Click(); break;
-            case 10: Say("player types 'abc' into this craft's lift coefficient"); GUILayout.Type(0, "abc"); break;
+            case 10: Say("player types 'abc' into both lift coefficients"); GUILayout.Type(0, "abc"); GUILayout.Type(1, "abc"); break;
             case 15: Say("player presses Defaults"); GUILayout.Press("Defaults"); break;
             case 20:
                 if (float.IsNaN(strake)) break;
@@ -125,9 +125,10 @@ static class Program
             case 130: Say("player types 2.5 into the default vortex threshold"); GUILayout.Type(5, "2.5"); break;
             case 135: Say("game saves"); GameEvents.onGameStateSave.Fire(new ConfigNode("GAME")); break;
             case 140: Say("player presses Close"); GUILayout.Press("Close"); break;
-            case 320:
-                Say("the left wing bends 0.3 m up");
+            case 280:
+                Say("the left wing bends 0.3 m up and twists 2 deg nose down");
                 craft.parts[1].transform.localPosition += new Vector3(0, 0.3f, 0);
+                craft.parts[1].transform.localRotation = Quaternion.AngleAxis(2, Vector3.right);
                 break;
             case 420:
                 Say("the right wing breaks off");
@@ -154,13 +155,13 @@ static class Program
         FlightCamera.fetch.mainCamera = Host.AddCamera("Camera 00");
         FlightCamera.fetch.mainCamera.transform.position = new Vector3(0, 5, -30);
         Host.AddCamera("Camera ScaledSpace");
-        craft = Aircraft("Vortex Demo", body, Vector3.zero, true);
+        craft = Aircraft("Vortex Demo", body, Vector3.zero, farWing != null);
         FlightGlobals.ActiveVessel = craft;
         FlightGlobals.VesselsLoaded.Add(craft);
         // Stock-winged aircraft around the player: four wingmen, one far off, and those that
-        // draw no vapor: a missile, a parked craft, a slow one and debris.
+        // draw no vapor, nearer the camera than the wingmen: a missile, a parked craft, a slow one and debris.
         var at = new[] { new Vector3(-40, 0, -40), new Vector3(40, 0, -40), new Vector3(-80, 0, -80), new Vector3(80, 0, -80), new Vector3(3000, 0, 0),
-            new Vector3(0, -50, 100), new Vector3(300, 0, 0), new Vector3(0, 100, 0), new Vector3(20, -30, -50) };
+            new Vector3(0, -25, -55), new Vector3(25, 0, -15), new Vector3(0, 40, -10), new Vector3(20, -30, -50) };
         var names = new[] { "Wingman 1", "Wingman 2", "Wingman 3", "Wingman 4", "Far Wingman", "Missile", "Parked", "Slow", "Debris" };
         for (int i = 0; i < at.Length; i++)
         {
@@ -179,7 +180,7 @@ static class Program
 
     static uint nextId = 1000;
 
-    // A command pod as the body, two wings and two strakes with FAR wing modules, and gear; each
+    // A command pod as the body, two wings and two strakes with FAR wing modules (stock ones when FAR is not loaded), and gear; each
     // part with a mesh. Airframe axes: forward is the nose, up is up, right is the right wing.
     static Vessel Aircraft(string name, CelestialBody body, Vector3 at, bool far)
     {
@@ -280,7 +281,7 @@ static class Program
             if (v == null) continue;
             float a = air < 0 || v.Landed ? 0 : v.vesselName == "Missile" ? 2 : Alpha(air);
             v.transform.rotation = Quaternion.AngleAxis(-a, Vector3.right);
-            v.srf_velocity = new Vector3d(0, 0, v.Landed ? 0 : v.vesselName == "Slow" ? 20 : v.vesselName == "Missile" ? 300 : u);
+            v.srf_velocity = new Vector3d(0, 0, v == craft ? u : v.Landed ? 0 : v.vesselName == "Slow" ? 20 : v.vesselName == "Missile" ? 300 : u);
             v.altitude = h;
             v.atmDensity = 1.225 * Math.Exp(-h / 8500.0);
             double q = 0.5 * v.atmDensity * v.srfSpeed * v.srfSpeed;
@@ -299,11 +300,11 @@ static class Program
 
     static void Report(float t)
     {
-        double q = 0.5 * craft.atmDensity * speed * speed, lift = 0;
+        double q = 0.5 * craft.atmDensity * craft.srfSpeed * craft.srfSpeed, lift = 0;
         string extra = "none";
         foreach (var p in craft.parts)
         {
-            var m = p.Modules.FirstOrDefault(x => farWing.IsInstanceOfType(x));
+            var m = p.Modules.FirstOrDefault(x => farWing?.IsInstanceOfType(x) == true);
             if (m == null) continue;
             var own = (Vector3)farWing.GetField("worldSpaceForce").GetValue(m);
             lift += (double)farWing.GetField("liftForceWing").GetValue(m);
@@ -316,7 +317,7 @@ static class Program
             extra = string.Format(CultureInfo.InvariantCulture, "{0}#{1} lift {2:F2} kN drag {3:F3} kN", p.partInfo.name, p.flightID, up, drag);
         }
         Say(string.Format(CultureInfo.InvariantCulture, "t={0:F1} alpha={1:F1} U={2:F0} q={3:F0} FAR lift {4:F1} kN stall {5:F1} deg; extra force on {6}",
-            t, Alpha(t), speed, q, lift, StallDeg(craft), extra));
+            t, craft.Landed ? 0 : Alpha(t - takeoff), craft.srfSpeed, q, lift, StallDeg(craft), extra));
     }
 
     // What the visual part drew this frame: each vapor box (whose vessel, size, opacity), the
@@ -344,7 +345,7 @@ static class Program
     // The stall angle FAR reports for the first main wing, with any plug-in's patch applied.
     static double StallDeg(Vessel v)
     {
-        var m = v.parts.SelectMany(p => p.Modules).FirstOrDefault(x => x.GetType() == farWing);
+        var m = v.parts.SelectMany(p => p.Modules).FirstOrDefault(x => farWing != null && x.GetType() == farWing);
         return m == null ? 0 : (double)farWing.GetMethod("CalculateAoAmax").Invoke(m, null) * 180 / Math.PI;
     }
 }

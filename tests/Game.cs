@@ -17,13 +17,13 @@ static class Game
         throw new DirectoryNotFoundException("repository root");
     }
 
-    /// <summary>A GameData folder with the plug-ins (and no settings yet); each part only if asked.</summary>
-    public static string Fresh(bool visual = true, bool physics = true)
+    /// <summary>A GameData folder with the plug-ins and FAR (and no settings yet); each only if asked.</summary>
+    public static string Fresh(bool visual = true, bool physics = true, bool far = true)
     {
         string to = Path.Combine(Path.GetTempPath(), "vlc-" + Guid.NewGuid().ToString("N"), "GameData");
         foreach (var mod in new[] { "FerramAerospaceResearch", "VortexLiftCoupling", "WingtipVortex_Tweak" })
         {
-            if (!visual && mod == "WingtipVortex_Tweak" || !physics && mod == "VortexLiftCoupling") continue;
+            if (!visual && mod == "WingtipVortex_Tweak" || !physics && mod == "VortexLiftCoupling" || !far && mod == "FerramAerospaceResearch") continue;
             foreach (var sub in new[] { "Plugins", "Shaders" })
             {
                 var from = Path.Combine(Root, "GameData", mod, sub);

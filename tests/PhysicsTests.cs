@@ -22,6 +22,11 @@ public class PhysicsTests
         Assert.Contains("[VLC-STALL] patched FARWingAerodynamicModel.CalculateAoAmax", log);
         Assert.Contains("[VLC-GATE] visual not available; gain-only mode (no rope sync)", log);
         Assert.Contains(Game.Numbers(log, "dL="), dL => dL > 0);
+
+        string noFar = Game.Run(Game.Fresh(visual: false, far: false), "--frames", "300");
+        Assert.Contains("[VLC-GATE] FAR not found; gain disabled until FAR is installed", noFar);
+        Assert.Contains("[VLC-STALL] FAR wing type not found; stall AoA patch not applied", noFar);
+        Assert.DoesNotContain("dL=", noFar);
     }
 
     [Fact]
@@ -42,14 +47,28 @@ public class PhysicsTests
     [Fact]
     public void VortexLift_AddsLiftAndInducedDrag_ToTheReferenceWing()
     {
-        string log = Game.Run(Game.Fresh(visual: false), "--frames", "300");
+        string log = Game.Run(Game.Fresh(visual: false));
         Assert.Contains("[VLC-REF] take=wingConnector#1001", log);
         var apply = Regex.Match(log, @"\[VLC-APPLY\] q=.* a=20\.0 .*sw=same dL=([0-9.]+)kN dD=([0-9.]+)kN");
         Assert.True(apply.Success);
         // The host sees exactly that lift and drag added to the reference wing's part.
-        var host = Regex.Matches(log, @"alpha=20\.0 .*extra force on wingConnector#1001 lift ([0-9.]+) kN drag ([0-9.]+) kN").Last();
+        var host = Regex.Matches(log, @"alpha=20\.0 .*extra force on wingConnector#1001 lift ([0-9.]+) kN drag ([0-9.]+) kN").First();
         Assert.Equal(double.Parse(apply.Groups[1].Value), double.Parse(host.Groups[1].Value), 1);
         Assert.Equal(double.Parse(apply.Groups[2].Value), double.Parse(host.Groups[2].Value), 1);
+        // The twisted reference wing lifts about 10% less than the other one: under the 25% margin it holds.
+        Assert.Matches(@"twists 2 deg nose down\n(.*\n)*\[VLC-APPLY\] .*ref=wingConnector#1001 .*best=wingConnector#1003 .*sw=hold", log);
+        Assert.DoesNotContain("[VLC-SWITCH]", log);
+    }
+
+    [Fact]
+    public void Vortex_StartsAtTheThreshold_AndStopsTwoDegreesLower()
+    {
+        string gd = Game.Fresh(visual: false);
+        Directory.CreateDirectory(Game.PluginData(gd));
+        File.WriteAllText(Game.PluginData(gd, "GainSettings.cfg"), "vortexThresholdAoA = 10\n");
+        string log = Game.Run(gd, "--frames", "300");
+        Assert.InRange(Game.Numbers(log, "[VLC-FAIL] reason=building a=").Single(), 10.0, 10.3);
+        Assert.InRange(Game.Numbers(log, "[VLC-FAIL] reason=below a=").Last(), 7.7, 8.0);
     }
 
     [Fact]
@@ -122,9 +141,11 @@ public class PhysicsTests
         Assert.Contains("[GUI] This craft [0: 0.5] ×\n[GUI] Default [1: 0.5] ×", open);
         Assert.Contains("[GUI] This craft [6: 0] m\n[GUI] Default [7: 0] m", open);
         Assert.Contains("[0: abc]", Window(log, 10));
-        Assert.Contains("[VLC-GAIN] applied defaults to vessel=Vortex Demo", log);
+        // 'abc' in the default coefficient changed nothing: Defaults still applies 0.5.
+        Assert.Contains("[1: abc]", Window(log, 10));
+        Assert.Contains("[VLC-GAIN] applied defaults to vessel=Vortex Demo K=0.5 CAP=5 L=0 thr=2", log);
         Assert.Contains("[0: 0.5]", Window(log, 16));
-        // 'abc' changed nothing; the strake typed at frame 20 is saved one second later, not before.
+        // The strake typed at frame 20 is saved one second later, not before.
         Assert.Contains("[VLC-GAIN] saved vessel=Vortex Demo K=0.5 CAP=5 L=4 thr=2", log);
         Assert.Contains("[HOST] frame 71: VortexLiftCoupling/PluginData/LiftCoefficients/Vortex Demo.txt now holds: name = Vortex Demo coefficient = 0.5 stallAoAIncrease = 5 strakeLength = 4", log);
         Assert.DoesNotMatch(@"frame [2-6][0-9]: .*strakeLength = 4", log);

@@ -27,8 +27,8 @@ public class VisualTests
     public void ShaderLoader_FindsBothShadersAtTheMainMenu_AndWithoutABundleNoVaporIsDrawn()
     {
         string log = Default.Value;
-        int menu = log.IndexOf("[LOG] scene MAINMENU", StringComparison.Ordinal);
-        Assert.True(menu >= 0 && log.IndexOf("[VORTEX] wing vapor: shader WingtipVortex/WingVapor loaded", StringComparison.Ordinal) > menu);
+        int menu = log.IndexOf("[LOG] scene MAINMENU", StringComparison.Ordinal), loaded = log.IndexOf("[VORTEX] wing vapor: shader WingtipVortex/WingVapor loaded", StringComparison.Ordinal);
+        Assert.True(menu >= 0 && loaded > menu && loaded < log.IndexOf("[LOG] scene FLIGHT", StringComparison.Ordinal));
         Assert.Contains("[VORTEX] wing vapor: shader WingtipVortex/VaporComposite loaded", log);
 
         string gd = Game.Fresh();
@@ -44,9 +44,9 @@ public class VisualTests
         string log = Default.Value;
         Assert.Contains("[VORTEX] wing vapor: raymarch airframe for Vortex Demo: span 7.4 m, root chord 3.0 m", log);
         var demo = Lines(log, "[HOST] vapor drawn:").Select(l => Boxes(l).FirstOrDefault(b => b.vessel == "Vortex Demo")).ToArray();
-        // Reports at t = 1 s (alpha 6) and t = 3 s (alpha 20): the box grows with the load.
-        Assert.True(demo[2].height > demo[0].height, "box " + demo[0].height + " then " + demo[2].height);
-        Assert.Matches(@"the left wing bends 0\.3 m up\n(.*\n)*\[VORTEX\] wing vapor: wings moved 0\.[0-9]+ m off the measured pose", log);
+        // Reports at t = 2 s (alpha 15) and t = 3 s (alpha 20): the box grows with the load.
+        Assert.True(demo[1].vessel != null && demo[2].height > demo[1].height, "box " + demo[1].height + " then " + demo[2].height);
+        Assert.Matches(@"the left wing bends 0\.3 m up.*\n(.*\n)*\[VORTEX\] wing vapor: wings moved 0\.[0-9]+ m off the measured pose", log);
         Assert.Contains("[VORTEX] wing vapor: one wing is gone on Vortex Demo, vapor kept on the - side only", After(log, "the right wing breaks off"));
 
         string takeoff = Game.Run(Game.Fresh(), "--takeoff", "2", "--frames", "200");
@@ -79,6 +79,7 @@ public class VisualTests
         Assert.DoesNotContain("Missile", first);
         Assert.DoesNotContain("Debris", first);
         Assert.DoesNotContain("WingtipVortex Wingman 1", Lines(log, "[HOST] controllers:").Last());
+        Assert.Contains("[VLC-GATE] upstream WingtipVortex present; visual takeover active (our fork renders)", log);
         Assert.Contains("[VLC-UPSTREAM] upstream WingtipVortex detected; visual takeover active (1 type(s))", log);
         Assert.Contains("[VLC-UPSTREAM] removed 1 upstream WingtipVortex component(s)", log);
         Assert.Contains("[VLC-UPSTREAM] takeover complete; scanning stopped", log);
@@ -114,7 +115,7 @@ public class VisualTests
         // With no strake the physics part holds the vortex weight, and so the vapor scale, at 0.
         string coupled = Default.Value, noStrake = Game.Run(Game.Fresh(), "--strake", "0", "--frames", "250");
         Assert.Contains(Boxes(Lines(coupled, "[HOST] vapor drawn:")[3]), b => b.vessel == "Vortex Demo" && b.opacity > 0.3);
-        var held = Boxes(Lines(noStrake, "[HOST] vapor drawn:")[3]);
+        var held = Boxes(Lines(noStrake, "[HOST] vapor drawn:")[2]);
         Assert.DoesNotContain(held, b => b.vessel == "Vortex Demo");
         Assert.Contains(held, b => b.vessel == "Wingman 1");
         Assert.DoesNotContain("gain-only mode", coupled);

@@ -33,8 +33,7 @@ namespace BrireRa
             Vector3d toSun = (sun.position - v.CoMD).normalized;
             double s = Vector3d.Dot(toSun, v.upAxis.normalized);
             elevation = (float)Math.Asin(Math.Min(Math.Max(s, -1.0), 1.0));
-            double t = Math.Min(Math.Max((elevation * 180 / Math.PI - DarkDeg) / (FullDeg - DarkDeg), 0), 1);
-            return (float)(t * t * (3 - 2 * t));
+            return (float)Aeronautic.VaporFieldModel.Smoothstep(DarkDeg, FullDeg, elevation * 180 / Math.PI);
         }
 
         /// <summary>
@@ -53,7 +52,7 @@ namespace BrireRa
         /// </summary>
         public static float Slant(float elevation)
         {
-            return (float)Math.Exp(-Extinction[1] * (AirMass(elevation) - 1));
+            return Tint(elevation).y;
         }
 
         // Kasten and Young's air mass, 1 overhead, about 38 on the horizon.

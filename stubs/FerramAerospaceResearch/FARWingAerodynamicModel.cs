@@ -1,4 +1,4 @@
-// Stand-in for FAR's wing module (ferram4.FARWingAerodynamicModel and FARControllableSurface), with
+// Stand-in for FAR's wing module (ferram4.FARWingAerodynamicModel), with
 // the members the plug-ins reflect on. Each physics tick it does a wing's work: the angle of attack
 // from the part's attitude and the vessel's surface velocity, lift and drag from dynamic pressure,
 // stall past the angle CalculateAoAmax returns, and the force applied to the part. The wing's normal
@@ -74,6 +74,4 @@ namespace ferram4
             part.AddForceAtPosition(worldSpaceForce, GetAerodynamicCenter());
         }
     }
-
-    public class FARControllableSurface : FARWingAerodynamicModel { }
 }

@@ -19,16 +19,7 @@ namespace KspHost
         static readonly HashSet<Type> created = new HashSet<Type>();
         static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
 
-        /// <summary>Every line the game and its plug-ins logged, in order.</summary>
-        public static readonly List<string> LogLines = new List<string>();
-        /// <summary>Whether log lines are echoed to the console as they come.</summary>
-        public static bool Echo = true;
-
-        public static void Log(string line)
-        {
-            LogLines.Add(line);
-            if (Echo) Console.WriteLine(line);
-        }
+        public static void Log(string line) => Console.WriteLine(line);
 
         /// <summary>Loads every plug-in DLL under GameData/*/Plugins, as KSP does at start-up, and
         /// collects their add-ons. The folder above GameData becomes the game's root path.</summary>
@@ -80,8 +71,7 @@ namespace KspHost
             foreach (var t in addons)
             {
                 var a = t.GetCustomAttribute<KSPAddon>();
-                bool here = a.startup == KSPAddon.Startup.EveryScene
-                    || a.startup == KSPAddon.Startup.Instantly && (scene == GameScenes.LOADING || !a.once)
+                bool here = a.startup == KSPAddon.Startup.Instantly && (scene == GameScenes.LOADING || !a.once)
                     || a.startup == KSPAddon.Startup.MainMenu && scene == GameScenes.MAINMENU
                     || a.startup == KSPAddon.Startup.Flight && scene == GameScenes.FLIGHT;
                 if (!here || a.once && created.Contains(t)) continue;

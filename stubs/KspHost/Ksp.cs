@@ -14,7 +14,7 @@ public delegate void Callback();
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly, MainMenu, Flight, EveryScene }
+    public enum Startup { Instantly, MainMenu, Flight }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
@@ -145,14 +145,11 @@ public class PartModule : MonoBehaviour
     public Part part;
     string moduleNameSet;
     public string moduleName { get { return moduleNameSet ?? GetType().Name; } set { moduleNameSet = value; } }
-    public Vessel vessel => part != null ? part.vessel : null;
 }
 
 public class PartModuleList : IEnumerable<PartModule>
 {
     readonly List<PartModule> list = new List<PartModule>();
-    public int Count => list.Count;
-    public PartModule this[int i] => list[i];
     public void Add(PartModule m) { list.Add(m); }
     public bool Contains(string moduleName) => list.Any(m => m != null && m.moduleName == moduleName);
     public IEnumerator<PartModule> GetEnumerator() => list.GetEnumerator();
@@ -197,11 +194,10 @@ public class Part : MonoBehaviour
 
 public enum VesselType
 {
-    Debris, SpaceObject, Unknown, Probe, Relay, Rover, Lander, Ship, Plane, Station, Base, EVA, Flag,
-    DeployedScienceController, DeployedSciencePart, DroppedPart
+    Debris, SpaceObject, Unknown, Plane, EVA, Flag, DeployedScienceController, DeployedSciencePart, DroppedPart
 }
 
-public enum KSPActionGroup { None, Gear, Brakes }
+public enum KSPActionGroup { Gear }
 
 public class ActionGroupList
 {
@@ -232,8 +228,8 @@ public class Vessel : MonoBehaviour
     public double srfSpeed => srf_velocity.magnitude;
     public double altitude;
     public double atmDensity;
-    public bool Landed, Splashed, packed, loaded = true;
-    public bool LandedOrSplashed => Landed || Splashed;
+    public bool Landed, packed, loaded = true;
+    public bool LandedOrSplashed => Landed;
     public CelestialBody mainBody;
     public readonly ActionGroupList ActionGroups = new ActionGroupList();
     public float massTonnes = 1f;
@@ -288,7 +284,7 @@ namespace KSP.UI.Screens
 
     public class ApplicationLauncher
     {
-        [Flags] public enum AppScenes { NEVER = 0, FLIGHT = 1, ALWAYS = 0xFF }
+        [Flags] public enum AppScenes { FLIGHT = 1 }
         public static bool Ready { get; internal set; }
         public static ApplicationLauncher Instance { get; internal set; }
         public readonly List<ApplicationLauncherButton> Buttons = new List<ApplicationLauncherButton>();

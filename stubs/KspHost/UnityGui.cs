@@ -25,13 +25,10 @@ namespace UnityEngine
     public class GUISkin : Object
     {
         public Font font;
-        public GUIStyle label = new GUIStyle(), toggle = new GUIStyle(), button = new GUIStyle();
+        public GUIStyle label = new GUIStyle(), toggle = new GUIStyle();
     }
 
-    public class GUILayoutOption
-    {
-        internal float width;
-    }
+    public class GUILayoutOption { }
 
     public static class Screen
     {
@@ -69,7 +66,7 @@ namespace UnityEngine
             return rect;
         }
 
-        public static GUILayoutOption Width(float w) => new GUILayoutOption { width = w };
+        public static GUILayoutOption Width(float w) => new GUILayoutOption();
 
         public static void Space(float pixels) { }
 
@@ -108,7 +105,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, G, LeftAlt, RightAlt }
+    public enum KeyCode { G, LeftAlt, RightAlt }
 
     /// <summary>Scripted keys: the host holds keys for one frame.</summary>
     public static class Input

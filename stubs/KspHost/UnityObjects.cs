@@ -32,7 +32,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
     }
@@ -50,7 +49,7 @@ namespace UnityEngine
             Attach(transform);
         }
 
-        void Attach(Component c) { c.gameObject = c.owner = this; c.name = name; components.Add(c); }
+        void Attach(Component c) { c.gameObject = this; c.name = name; components.Add(c); }
 
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
 
@@ -69,7 +68,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject owner;
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
@@ -233,24 +231,22 @@ namespace UnityEngine
     /// <summary>Records each draw call instead of rendering it.</summary>
     public static class Graphics
     {
-        public struct Draw { public Mesh Mesh; public Matrix4x4 Matrix; public Material Material; public int Layer; public Camera Camera; }
+        public struct Draw { public Mesh Mesh; public Material Material; }
         public static readonly List<Draw> Drawn = new List<Draw>();
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera)
         {
-            Drawn.Add(new Draw { Mesh = mesh, Matrix = matrix, Material = material, Layer = layer, Camera = camera });
+            Drawn.Add(new Draw { Mesh = mesh, Material = material });
         }
     }
 
     public class Texture : Object { }
 
-    public enum TextureFormat { ARGB32, RGBA32 }
+    public enum TextureFormat { ARGB32 }
 
     public class Texture2D : Texture
     {
-        public readonly int width, height;
-        public Color[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
-        public void SetPixels(Color[] colors) { pixels = colors; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
+        public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }
 
