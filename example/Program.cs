@@ -345,7 +345,7 @@ static class Program
     // The stall angle FAR reports for the first main wing, with any plug-in's patch applied.
     static double StallDeg(Vessel v)
     {
-        var m = v.parts.SelectMany(p => p.Modules).FirstOrDefault(x => farWing != null && x.GetType() == farWing);
+        var m = v.parts.SelectMany(p => p.Modules).FirstOrDefault(x => x.GetType() == farWing);
         return m == null ? 0 : (double)farWing.GetMethod("CalculateAoAmax").Invoke(m, null) * 180 / Math.PI;
     }
 }
