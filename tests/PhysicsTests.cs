@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -6,6 +7,9 @@ using Xunit;
 /// <summary>The physics part's jobs, each run from the start: the example on a fresh GameData.</summary>
 public class PhysicsTests
 {
+    // One flight with the physics part alone, default options, read by the tests that need no other set-up.
+    static readonly Lazy<string> Alone = new Lazy<string>(() => Game.Run(Game.Fresh(visual: false)));
+
     static string Window(string output, int frame)
     {
         var m = Regex.Match(output, @"\[HOST\] window at frame " + frame + @":\n((?:\[GUI\].*\n)+)");
@@ -16,7 +20,7 @@ public class PhysicsTests
     [Fact]
     public void StartUp_FindsFar_PatchesStall_AndWithoutVisualRunsGainOnlyWithLift()
     {
-        string log = Game.Run(Game.Fresh(visual: false), "--frames", "300");
+        string log = Alone.Value;
         Assert.Contains("[VLC-GATE] FAR present", log);
         Assert.Contains("[VLC] breakdown table missing, using defaults", log);
         Assert.Contains("[VLC-STALL] patched FARWingAerodynamicModel.CalculateAoAmax", log);
@@ -47,7 +51,7 @@ public class PhysicsTests
     [Fact]
     public void VortexLift_AddsLiftAndInducedDrag_ToTheReferenceWing()
     {
-        string log = Game.Run(Game.Fresh(visual: false));
+        string log = Alone.Value;
         Assert.Contains("[VLC-REF] take=wingConnector#1001", log);
         var apply = Regex.Match(log, @"\[VLC-APPLY\] q=.* a=20\.0 .*sw=same dL=([0-9.]+)kN dD=([0-9.]+)kN");
         Assert.True(apply.Success);
@@ -89,7 +93,7 @@ public class PhysicsTests
     [Fact]
     public void StallPatch_RaisesTheStallAngle_AndKeepsLiftPastTheStockStall()
     {
-        string patched = Game.Run(Game.Fresh(visual: false), "--frames", "300");
+        string patched = Alone.Value;
         Assert.Matches(@"\[VLC-STALL\] alpha=20\.0 g=1\.00 gain=\+5\.0deg stock=18\.0 setting=\+5\.0", patched);
         // Without strakes the patch stands aside, and at 20 deg the wings are past their 18 deg stall.
         string stock = Game.Run(Game.Fresh(visual: false), "--frames", "300", "--strake", "0");
