@@ -33,10 +33,10 @@ public class VisualModelTests
         return new Mesh { vertices = v, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
     }
 
-    // A 1.4 m square fuselage box from x -6 to 8 over the wing root, as triangle soup.
-    static float[] Fuselage()
+    // A fuselage box 1.4 m wide (and 1.4 m tall unless given) from x -6 to 8 over the wing root, as triangle soup.
+    static float[] Fuselage(float height = 1.4f)
     {
-        var m = Plate(14, 1.4f, 1.4f);
+        var m = Plate(14, height, 1.4f);
         return m.triangles.SelectMany(i => new[] { m.vertices[i].x + 1, m.vertices[i].y, m.vertices[i].z }).ToArray();
     }
 
@@ -85,6 +85,12 @@ public class VisualModelTests
         Assert.True(high.Field.WingBoundM > 0);
         Assert.True(high.Field.EdgeRopeM > 0);
         Assert.True(high.Field.EdgeRopeLengthM > 0.1);
+        // The swept wing sees the Mach number normal to its mid-chord line.
+        Assert.Equal(high.Flight.Mach * Math.Cos(Aerodynamics.SweepAt(airframe, 0.5)), high.Field.NormalMach, 9);
+        // One bound out from the rope's end, its Gaussian has faded to the condensing threshold.
+        var f = high.Field;
+        double run = f.EdgeRopeLengthM, threshold = Math.Max(f.SaturationDeficit, VaporFieldModel.BoundFloor);
+        Assert.True(VaporFieldModel.EdgeDeficit(high, f.EdgeApexM + f.RopeStartM + run, f.RopeHeightM + f.RopeSlopeY * run + f.EdgeBoundM, f.RopeSpanM + f.RopeSlopeZ * run) < threshold);
 
         var low = Vapor(airframe, shape, 1, 2);
         Assert.Equal(0, low.Field.EdgeRopeM);
@@ -107,6 +113,14 @@ public class VisualModelTests
         Assert.InRange(open.Field.EdgeApexM, -0.1, 0.1);
         Assert.True(covered.Field.EdgeApexM < -3);
         Assert.True(covered.BoundsMin[0] < open.BoundsMin[0] - 3);
+        // The strake ramp starts at the rope's seed, and the body trails from the root's trailing edge to its end at x = 8.
+        Assert.True(covered.Field.RopeStartM > 0);
+        Assert.Equal(covered.Field.EdgeApexM + covered.Field.RopeStartM, covered.Field.StrakeApexM, 9);
+        var root = shape.At(shape.RootSpanM);
+        Assert.Equal(8 - root.LeadingM - root.ChordM, covered.Field.BodyTrailM, 3);
+        // The rope splays outward beside a 4 m tall body and stays below its top.
+        var (tallFrame, tall) = Measure(Fuselage(4));
+        Assert.True(Vapor(tallFrame, tall, 6, 12).Field.RopeHeightM < 2);
     }
 
     [Fact]

@@ -606,7 +606,7 @@ namespace VortexLiftCoupling
             Vector3 vel = ((Vector3)v.srf_velocity).normalized;
             if (vel.sqrMagnitude < 1e-6f) return 0f;
             Vector3 radial = ((Vector3)(v.CoM - v.mainBody.position)).normalized;
-            Vector3 up = (Vector3)v.upAxis;
+            Vector3 up = v.transform.up;
             // Radial and up are projected onto the plane normal to the velocity. SignedAngle then
             // measures roll about the flight path.
             Vector3 rp = radial - Vector3.Dot(radial, vel) * vel;

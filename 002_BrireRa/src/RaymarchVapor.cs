@@ -922,7 +922,7 @@ namespace BrireRa
             lastApplyTime = UnityEngine.Time.time;
             // Keep the pre-apply shape for co-moving carry blend.
             bool comove = lastShape != null && remeasuring && System.Math.Abs(lastShape.SemispanM - shape.SemispanM) < 0.05
-                && job.At - lastShapeAt < CarryMaxM;
+                && job.At - lastShapeAt < CarryMaxS;
             prevShape = comove ? lastShape : null; prevShapeAt = lastShapeAt;
             lastShape = shape; lastShapeAt = job.At;
             // Makes CarryShape capture, on its next call, the offset between what it showed and

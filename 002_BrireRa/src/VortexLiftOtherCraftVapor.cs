@@ -59,6 +59,7 @@ namespace BrireRa
 
             foreach (Vessel v in wanted)
             {
+                if (v == null) continue;
                 RaymarchVapor array;
                 if (!drawn.TryGetValue(v, out array)) drawn[v] = array = new RaymarchVapor { Primary = false };
                 array.Request(v, Sunlight.Fraction(v), ModSettings.VaporScale,

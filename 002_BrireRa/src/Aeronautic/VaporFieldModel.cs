@@ -458,7 +458,7 @@ namespace BrireRa.Aeronautic
                 double radius = f.EdgeRopeM * (RopeNoseShare + 0.88 * Math.Pow(share, RopeTaperExp));
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    double span = Math.Abs(side * f.RopeSpanM + f.RopeSlopeZ * run);
+                    double span = Math.Abs(side * (f.RopeSpanM + f.RopeSlopeZ * run));
                     double x = f.EdgeApexM + f.RopeStartM + run;
                     double under = shape.Cover.SampleRawRoof(x, span);
                     if (!seated && shape.Cover.SourceShape != null)
@@ -1007,7 +1007,7 @@ namespace BrireRa.Aeronautic
             double semispan = shape.SemispanM;
             double span = semispan * 2;
             int tip = 63;
-            double sweepFactor = Math.Sqrt(Math.Cos(Aerodynamics.SweepAt(airframe, 0.5)));
+            double sweepFactor = Math.Pow(Math.Cos(Aerodynamics.SweepAt(airframe, 0.5)), 2);
             double area = Aerodynamics.PlanformOf(airframe).AreaM2;
             double vortexK = air.DensityKgPerM3 / (78.95683520871486 * air.PressurePa);
             double saturation = MoistCondensation.CondensingDeficit(air, MoistCondensation.Moistest(air, look.HumiditySpread));
@@ -1202,11 +1202,6 @@ namespace BrireRa.Aeronautic
             // by up to 25% at onset. Either is stretched up to 2.5× with load.
             field.EdgeRopeLengthM = field.EdgeRopeM <= 0 ? 0
                 : (field.EdgeRopeWalkM > 0 ? 0.98 * field.EdgeRopeWalkM : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - RopeBurstShare * ropeOnset)) * ropeStretch * RopeLengthScale;
-            if (field.EdgeRopeM > 0 && field.EdgeRopeLengthM > 0.1)
-            {
-                field.StrakeApexM = field.EdgeApexM + field.RopeStartM;
-                field.StrakeEndM = field.StrakeApexM + field.EdgeRopeLengthM * RopeQuietSpread;
-            }
             field.EdgeRopeFlare = Math.Tan(Math.Min(RopeFlareShare * Math.Max(flowAlpha, 0), 0.05235987755982988));
             field.EdgeTrailM = Math.Max(edgeLength * 0.6, field.EdgeRopeM > 0 ? field.EdgeRopeWalkM + 4 * (field.EdgeRopeWalkM > 0 ? RopeBreak : RopeTrail) * field.EdgeRopeLengthM - edgeLength : 0);
             field.WingBoundM = 0;
@@ -1214,7 +1209,7 @@ namespace BrireRa.Aeronautic
             field.EvaporationM = speed * EvaporationS * Math.Pow(look.DropletRadiusM / ReferenceDropletM, 2);
             field.NoseM = airframe.NoseM;
             WingShape.Station rootStation = shape.At(shape.RootSpanM);
-            double bodyEnd = airframe.NoseM + airframe.FuselageLengthM;
+            double bodyEnd = airframe.FuselageLengthM - airframe.NoseM;
             field.BodyTrailM = shape.Cover != null ? Math.Min(Math.Max(bodyEnd - (rootStation.LeadingM + rootStation.ChordM), 1.2), 8) : 1.2;
             field.BodyLengthM = Math.Max(airframe.FuselageLengthM, 0.001);
             field.BodyRadiusM = airframe.FuselageRadiusM;
@@ -1228,6 +1223,11 @@ namespace BrireRa.Aeronautic
             // them.
             if (field.EdgeRopeM > 0)
                 PlaceRope(field, shape, path);
+            if (field.EdgeRopeM > 0 && field.EdgeRopeLengthM > 0.1)
+            {
+                field.StrakeApexM = field.EdgeApexM + field.RopeStartM;
+                field.StrakeEndM = field.StrakeApexM + field.EdgeRopeLengthM * RopeQuietSpread;
+            }
             field.ReachScale = look.ReachScale * reachScale;
             field.CanardSection = 0;
             field.CanardBoundM = 0;
@@ -1353,7 +1353,7 @@ namespace BrireRa.Aeronautic
                 // At least three core radii.
                 field.EdgeBoundM = Math.Max(radius, 3 * edgeCoreM) * 1.15 + 0.1;
                 if (field.EdgeRopeM > 0)
-                    field.EdgeBoundM = field.EdgeRopeM * Math.Pow(Math.Log(Math.Max(field.EdgeRopeDeficit * sideMax / threshold, 1)), 0.25) * 1.15 + 0.1;
+                    field.EdgeBoundM = field.EdgeRopeM * Math.Sqrt(Math.Log(Math.Max(field.EdgeRopeDeficit * sideMax / threshold, 1))) * 1.15 + 0.1;
                 double margin = field.EdgeBoundM;
                 double trail = field.EdgeTrailM;
                 double highest = double.NegativeInfinity;
