@@ -37,12 +37,12 @@ namespace VortexLiftCoupling
             return GainSettings.StallAoAIncreaseFor(v);
         }
         private const float FixedOffsetM = 2f;
-        private const float P21_MaxC = 0.85f;
-        private const double P21_SwitchFrac = 0.25;
-        private const float P21_MinLiftKN = 0.01f;
+        private const float MaxC = 0.85f;
+        private const double SwitchFrac = 0.25;
+        private const float MinLiftKN = 0.01f;
         private static Part refWing = null;
         private static bool refWasSet = false;
-        private const float P21_FocusMaxDistM = 250f;
+        private const float FocusMaxDistM = 250f;
         /// <summary>
         /// Age in strake lengths before a newly active vortex counts as built.
         /// </summary>
@@ -315,7 +315,7 @@ namespace VortexLiftCoupling
                     // Linear interpolation between neighbouring points. Example: 12.5 deg lies
                     // halfway between 10 deg (0.139) and 15 deg (0.219), giving 0.179. The 1e-6
                     // floor keeps duplicate angles from a loaded table from dividing by zero.
-                    double t = (alphaDeg - bdX[i - 1]) / Math.Max((double)(bdX[i] - bdX[i - 1]), 1e-6);
+                    double t = (alphaDeg - bdX[i - 1]) / Math.Max(bdX[i] - bdX[i - 1], 1e-6);
                     return bdY[i - 1] + (bdY[i] - bdY[i - 1]) * t;
                 }
             }
@@ -518,9 +518,9 @@ namespace VortexLiftCoupling
             if (q == null) { src = "noq"; return false; }
             if (mMinTorquePos == null) { src = "nomt"; return false; }
             // The min-torque position comes back as Vector3d and is narrowed to Vector3.
-            try { gm = (Vector3)(Vector3d)mMinTorquePos.Invoke(q, null); }
+            try { gm = (Vector3d)mMinTorquePos.Invoke(q, null); }
             catch { src = "errmt"; return false; }
-            try { if (fqForce != null) fq = (Vector3)(Vector3d)fqForce.GetValue(q); } catch { }
+            try { if (fqForce != null) fq = (Vector3d)fqForce.GetValue(q); } catch { }
             try { if (fqAmount != null) amount = (double)fqAmount.GetValue(q); } catch { }
             src = "getmin";
             return true;
@@ -825,10 +825,8 @@ namespace VortexLiftCoupling
                         double e = fE != null ? (double)fE.GetValue(pm) : 0.0;
                         Vector3 f = fWorld != null ? (Vector3)fWorld.GetValue(pm) : Vector3.zero;
                         Vector3 vd = ((Vector3)v.srf_velocity).normalized;
-                        float L = f.magnitude;
-                        // The log labels are crossed: F receives the full force magnitude and L
-                        // the part perpendicular to the velocity.
-                        float D = (f - Vector3.Dot(f, vd) * vd).magnitude;
+                        float force = f.magnitude;
+                        float lift = (f - Vector3.Dot(f, vd) * vd).magnitude;
                         double stall = 0;
                         try { if (mStall != null) stall = (double)mStall.Invoke(pm, null); } catch { }
                         double aoa = 0;
@@ -839,7 +837,7 @@ namespace VortexLiftCoupling
                         farLine = string.Format(
                             "far=yes b={0:F2} mac={1:F2} S={2:F2} AR={3:F2} sweep={4:F1}deg taper={5:F2} e={6:F2} "
                             + "aoa={7:F1}deg F={8:F2} L={9:F2}kN stall={10:F2}",
-                            b, mac, S, AR, sweep, taper, e, aoa * 180.0 / Math.PI, L, D, stall);
+                            b, mac, S, AR, sweep, taper, e, aoa * 180.0 / Math.PI, force, lift, stall);
                     }
 
                     Part[] cand = fiCandidates != null ? fiCandidates.GetValue(info) as Part[] : null;
@@ -857,12 +855,12 @@ namespace VortexLiftCoupling
                             double cmac = fMac != null ? (double)fMac.GetValue(cpm) : 0.0;
                             Vector3 cf = fWorld != null ? (Vector3)fWorld.GetValue(cpm) : Vector3.zero;
                             Vector3 cvd = ((Vector3)v.srf_velocity).normalized;
-                            float cL = cf.magnitude;
-                            float cD = (cf - Vector3.Dot(cf, cvd) * cvd).magnitude;
+                            float cForce = cf.magnitude;
+                            float cLift = (cf - Vector3.Dot(cf, cvd) * cvd).magnitude;
                             double cstall = 0;
                             try { if (mStall != null) cstall = (double)mStall.Invoke(cpm, null); } catch { }
                             candSum += string.Format(" [{0}:{1} b={2:F1} S={3:F1} F={4:F1} L={5:F1} stall={6:F2}]",
-                                i, cp != null && cp.partInfo != null ? cp.partInfo.name : "none", cb, cb * cmac, cL, cD, cstall);
+                                i, cp != null && cp.partInfo != null ? cp.partInfo.name : "none", cb, cb * cmac, cForce, cLift, cstall);
                         }
                     }
 
@@ -877,7 +875,7 @@ namespace VortexLiftCoupling
                 }
             }
 
-            ApplyP21(v, q, gateX, logNow);
+            ApplyVortexLift(v, q, gateX, logNow);
 
             if (logNow)
             {
@@ -903,7 +901,7 @@ namespace VortexLiftCoupling
         /// wing lifts more than 25% more. Extra lift C*K*L_ref is applied along the reference wing's lift
         /// direction, 2 m ahead of FAR's minimum-torque point, together with the matching induced drag.
         /// </summary>
-        private void ApplyP21(Vessel v, double q, float gateX, bool logNow)
+        private void ApplyVortexLift(Vessel v, double q, float gateX, bool logNow)
         {
             if (!Enable) return;
             List<Part> list = new List<Part>();
@@ -928,7 +926,7 @@ namespace VortexLiftCoupling
 
             // A candidate must lift more than 0.01 kN and have a unit lift direction. WingLift
             // leaves the direction zero when the perpendicular force is negligible.
-            bool bestOk = best != null && Lbest > P21_MinLiftKN && dirBest.sqrMagnitude > 0.5f;
+            bool bestOk = best != null && Lbest > MinLiftKN && dirBest.sqrMagnitude > 0.5f;
 
             // The reference is revalidated every tick. A part that lost its partInfo or its main
             // FAR wing module drops the reference before any switch logic.
@@ -962,11 +960,11 @@ namespace VortexLiftCoupling
                 // switches; Lbest = 9.5 gives d = 0.19 and it holds. A reference lifting 1e-3 kN
                 // or less counts as d = 1 whenever the best wing is valid.
                 double d = Lref > 1e-3 ? (Lbest - Lref) / Lref : (bestOk ? 1.0 : 0.0);
-                if (bestOk && d > P21_SwitchFrac)
+                if (bestOk && d > SwitchFrac)
                 {
                     UnityEngine.Debug.Log("[VLC-SWITCH] from=" + PartKey(refWing) + " L=" + Lref.ToString("F2") +
                         " to=" + PartKey(best) + " L=" + Lbest.ToString("F2") +
-                        " dPct=" + d.ToString("F2") + " thr=" + P21_SwitchFrac.ToString("F2"));
+                        " dPct=" + d.ToString("F2") + " thr=" + SwitchFrac.ToString("F2"));
                     refWing = best;
                     Lref = Lbest;
                     dirRef = dirBest;
@@ -984,7 +982,7 @@ namespace VortexLiftCoupling
             // switch the vortex off.
             float absAoA = aoA >= 0 ? (float)Math.Abs(aoA) : 0f;
             float strakeLen = GetStrakeLength(v);
-            float uFt = (float)v.srfSpeed;
+            float speed = (float)v.srfSpeed;
             float vortexThresh = GetVortexThreshold(v);
             // Hysteresis band: with a 15 deg threshold the vortex turns on at 15 deg or more and
             // off only at 13 deg or less. The off threshold is clamped at 0.
@@ -1016,21 +1014,21 @@ namespace VortexLiftCoupling
                 vortexWeight = 0f;
             }
             // age counts strake lengths travelled while active
-            else if (vortexActive && uFt > P21_MinLiftKN)
+            else if (vortexActive && speed > 0.01f)
             {
                 // Age is measured in strake lengths travelled, not seconds. Example: 100 m/s with
                 // a 0.02 s step and a 4 m strake adds 0.5 per tick, so VortexBuildTau = 1 is
                 // reached after two ticks.
-                vortexAge += uFt * Time.fixedDeltaTime / strakeLen;
+                vortexAge += speed * Time.fixedDeltaTime / strakeLen;
             }
 
             bool vortexBuilt = vortexActive && vortexAge >= VortexBuildTau;
             bool L0Fail = strakeLen <= 0.001f;
-            bool speedFail = uFt < VortexFailureMinSpeed;
+            bool speedFail = speed < VortexFailureMinSpeed;
             // A negative AoA means RefAoADeg had no reference wing reading. That blocks success
             // the same way as zero strake length or low speed.
-            bool negFail = L0Fail || speedFail || aoA < 0;
-            bool isSuccess = vortexBuilt && !negFail;
+            bool anyFail = L0Fail || speedFail || aoA < 0;
+            bool isSuccess = vortexBuilt && !anyFail;
             float targetW = isSuccess ? 1f : 0f;
             float rampSec = isSuccess ? VortexRampInS : VortexRampOutS;
             // Weight moves at most dt/ramp per tick. With a 0.02 s step it rises 0.05 per tick, so
@@ -1048,23 +1046,23 @@ namespace VortexLiftCoupling
                 lastFailureReason = failReason;
                 UnityEngine.Debug.Log(string.Format(
                     "[VLC-FAIL] reason={0} a={1:F1} thr={2:F1} age={3:F2} L={4:F2} U={5:F1}",
-                    failReason, absAoA, vortexThresh, vortexAge, strakeLen, uFt));
+                    failReason, absAoA, vortexThresh, vortexAge, strakeLen, speed));
             }
 
             // Without an AoA reading the breakdown gain stays 1.0. The weight is already forced to
-            // fade by negFail in that case.
+            // fade by anyFail in that case.
             double fLoss = aoA >= 0 ? BreakdownGain(aoA) : 1.0;
             float kFact = LiftCoeff(v);
 
             // Skip reasons are checked in priority order: reference validity, dynamic pressure
             // under 500 Pa, landed, zero K, and then weight near zero. Only the first reason that
             // applies is logged.
-            string skip = !(refWing != null && refWing.partInfo != null && Lref > P21_MinLiftKN && dirRef.sqrMagnitude > 0.5f) ? "ref" :
+            string skip = !(refWing != null && refWing.partInfo != null && Lref > MinLiftKN && dirRef.sqrMagnitude > 0.5f) ? "ref" :
                 (q < 500.0 ? "q" :
                 (v.LandedOrSplashed ? "landed" : (Mathf.Approximately(kFact, 0f) ? "lift" : (vortexWeight <= 1e-4f ? "fail" : ""))));
             // Extra lift coefficient. Example: AoA 20 deg gives a breakdown gain of 0.286; at full
             // weight that yields 0.85 * 0.286, about 0.243. dL is then Lref * 0.243 * K.
-            float extraC = P21_MaxC * (float)(fLoss * vortexWeight);
+            float extraC = MaxC * (float)(fLoss * vortexWeight);
             // Even with every gate passed, an extra coefficient under 1e-4 skips the force. This
             // happens, for example, when the breakdown table gives 0 at this AoA.
             if (skip.Length == 0 && extraC < 1e-4f) skip = "gain";
@@ -1083,14 +1081,14 @@ namespace VortexLiftCoupling
                 // amount, has no NaN component, and lies within 250 m of the CoM. Any NaN makes
                 // the sum NaN, so one check covers all three axes.
                 bool useGm = farOk && fqAmt > 0.5 && !float.IsNaN(gmPos.x + gmPos.y + gmPos.z)
-                             && (gmPos - v.CoM).magnitude < P21_FocusMaxDistM;
+                             && (gmPos - v.CoM).magnitude < FocusMaxDistM;
                 // When the FAR centre is rejected, the lift-weighted aerodynamic centre of all
                 // wing modules is used, and then the CoM.
                 Vector3 colFM = useGm ? gmPos : LiftFocusWorld(v, null);
                 string focus = !useGm ? (farOk ? "fallback" : focusSrc) : "gm";
 
                 // lift application point: fixed 2 m forward of the focus
-                Vector3 pt = colFM + ((Component)v.rootPart).transform.forward * FixedOffsetM;
+                Vector3 pt = colFM + v.rootPart.transform.forward * FixedOffsetM;
 
                 // forces go to the reference wing's rigidbody, else the root part
                 Part colPart = (refWing.Rigidbody != null) ? refWing : v.rootPart;
@@ -1112,15 +1110,15 @@ namespace VortexLiftCoupling
                 }
 
                 // extra lift along the reference wing's lift direction
-                colPart.AddForceAtPosition((Vector3d)(dirRef * (float)dL), (Vector3d)pt);
+                colPart.AddForceAtPosition(dirRef * (float)dL, pt);
                 // induced drag against the velocity at the focus
-                if (dD != 0) colPart.AddForceAtPosition((Vector3d)((-velDir) * (float)dD), (Vector3d)colFM);
+                if (dD != 0) colPart.AddForceAtPosition(-velDir * (float)dD, colFM);
                 if (logNow)
                 {
-                    Vector3 up = (Vector3)v.upAxis;
+                    Vector3 up = v.upAxis;
                     UnityEngine.Debug.Log(
                     string.Format("[VLC-APPLY] q={0:F0} X={1:F2} T={2:F2} C={3:F3} K={4:F3} a={5:F1} fail={6} w={7:F2} active={8} age={9:F2} ",
-                    q, gateX, fLoss, extraC, kFact, aoA, negFail ? 1 : 0, vortexWeight, vortexActive ? 1 : 0, vortexAge)
+                    q, gateX, fLoss, extraC, kFact, aoA, anyFail ? 1 : 0, vortexWeight, vortexActive ? 1 : 0, vortexAge)
                     + string.Format("ref={0} Lref={1:F2} refUp={2:F2} ",
                     PartKey(refWing), Lref, Vector3.Dot(dirRef, up))
                     + string.Format("best={0} Lbest={1:F2} bestUp={2:F2} sw={3} dL={4:F2}kN ",
@@ -1137,7 +1135,7 @@ namespace VortexLiftCoupling
             {
                 UnityEngine.Debug.Log(
                 string.Format("[VLC-APPLY] skip={0} q={1:F0} X={2:F2} T={3:F2} C={4:F3} K={5:F3} a={6:F1} fail={7} w={8:F2} active={9} age={10:F2} ",
-                skip, q, gateX, fLoss, extraC, kFact, aoA, negFail ? 1 : 0, vortexWeight, vortexActive ? 1 : 0, vortexAge)
+                skip, q, gateX, fLoss, extraC, kFact, aoA, anyFail ? 1 : 0, vortexWeight, vortexActive ? 1 : 0, vortexAge)
                 + string.Format("ref={0} Lref={1:F2} sw={2} parts={3}",
                 PartKey(refWing), Lref, switched, list.Count));
             }
@@ -1233,18 +1231,17 @@ namespace VortexLiftCoupling
                 }
                 catch { }
             }
-            double fLift = FarLiftG(v);
+            double loadG = FarLiftG(v);
             // The gate is the product of two ramps. Load factor eases in between 0.5 g and 2 g,
             // and the highest wing AoA ramps linearly up to 0.0698 rad (4 deg). Example: 1.25 g
             // gives 0.5 and 2 deg gives 0.5, so the gate is 0.25.
-            double hx = Clamp01(Smoothstep(0.5, 2.0, fLift)
-                                           * Clamp01(aoaX / 0.06981317007977318));
-            return (float)hx;
+            return (float)Clamp01(Smoothstep(0.5, 2.0, loadG)
+                                           * Clamp01(aoaX / (4.0 * Math.PI / 180.0)));
         }
 
         private double FarLiftG(Vessel v)
         {
-            Vector3 gee = (Vector3)FlightGlobals.getGeeForceAtPosition(v.CoM);
+            Vector3 gee = FlightGlobals.getGeeForceAtPosition(v.CoM);
             // Mass in tonnes times gravity in m/s^2 gives weight in kN. Under 0.001 kN the load
             // factor is reported as 0.
             float w = v.GetTotalMass() * gee.magnitude;

@@ -125,9 +125,8 @@ namespace VortexLiftCoupling
             // The skin is set before GUILayout.Window so the window and its controls use it,
             // whatever the language.
             UseCjkSkin();
-            var title = T("Vortex Gain", "涡增益");
             // The starting height of 10 grows to fit the laid-out content.
-            rect = GUILayout.Window(WindowId, rect, Draw, title, GUILayout.Width(330));
+            rect = GUILayout.Window(WindowId, rect, Draw, T("Vortex Gain", "涡增益"), GUILayout.Width(330));
             // At least 60×40 px stays on screen so the window can always be dragged back.
             rect.x = Mathf.Clamp(rect.x, 0f, Screen.width - 60f);
             rect.y = Mathf.Clamp(rect.y, 0f, Screen.height - 40f);
@@ -196,7 +195,7 @@ namespace VortexLiftCoupling
             NumberRow(T("Default", "默认"), ref strakeDefaultText, "m",
                 v => GainSettings.StrakeLength = v);
             GUILayout.Label(T("When L = 0, vortex lift is disabled", "默认L=0，此时涡增益关闭。"), note);
-            var maxStallText = 30f.ToString("0", CultureInfo.InvariantCulture);
+            var maxStallText = GainSettings.MaxStallAoAIncreaseDeg.ToString("0", CultureInfo.InvariantCulture);
             GUILayout.Label(T("Critical AoA gain is capped at " + maxStallText + " deg; higher input is saved as " + maxStallText + ".",
                 "临界迎角增益最大 " + maxStallText + "°；输入更高会按 " + maxStallText + "° 保存。"), note);
 
@@ -241,7 +240,7 @@ namespace VortexLiftCoupling
             if (edited != text)
             {
                 text = edited;
-                if (TryParseCoeff(edited, out var v)) { apply(v); }
+                if (TryParseNumber(edited, out var v)) { apply(v); }
             }
         }
 
@@ -264,7 +263,7 @@ namespace VortexLiftCoupling
             GUI.skin = zhSkin;
         }
 
-        static bool TryParseCoeff(string text, out float value)
+        static bool TryParseNumber(string text, out float value)
         {
             value = 0f;
             // Commas become dots, so "1,5" parses as 1.5 under the invariant culture. NaN and
@@ -309,7 +308,7 @@ namespace VortexLiftCoupling
             {
                 // t runs 0..1 over 73 points. The spiral turns 1.2 revolutions (432°) from 25°,
                 // and its radius grows from 30% to 100% of 0.104.
-                float t = i / 72f;
+                float t = i / (arcCount - 1f);
                 float theta = (25f + 360f * 1.2f * t) * Mathf.Deg2Rad;
                 float radius = (0.30f + 0.70f * t) * 0.104f;
                 arcX[i] = cx + gx * radius * Mathf.Cos(theta) + hx * radius * 0.46f * Mathf.Sin(theta);
@@ -366,8 +365,8 @@ namespace VortexLiftCoupling
                         float best = float.MaxValue;
                         for (int j = 0; j < arcCount - 1; j++)
                         {
-                            float ax = arcX[j], ay = arcY[j], bx = arcX[j + 1], bzy = arcY[j + 1];
-                            float px = x - ax, py = y - ay, sx = bx - ax, sy = bzy - ay;
+                            float ax = arcX[j], ay = arcY[j], bx = arcX[j + 1], by = arcY[j + 1];
+                            float px = x - ax, py = y - ay, sx = bx - ax, sy = by - ay;
                             float ll = sx * sx + sy * sy;
                             // The projection is clamped to the segment. A zero-length segment
                             // measures from its start point.
@@ -392,9 +391,9 @@ namespace VortexLiftCoupling
                     {
                         for (int sx = 0; sx < factor; sx++)
                         {
-                            Color c1 = backing[(y * factor + sy) * samples + (x * factor + sx)];
-                            float w = c1.a;
-                            r += c1.r * w; g += c1.g * w; b += c1.b * w; alpha += w;
+                            Color sample = backing[(y * factor + sy) * samples + (x * factor + sx)];
+                            float w = sample.a;
+                            r += sample.r * w; g += sample.g * w; b += sample.b * w; alpha += w;
                         }
                     }
                     // Colour is alpha-weighted so transparent samples do not darken edges. Alpha
