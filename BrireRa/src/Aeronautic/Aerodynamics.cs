@@ -112,18 +112,18 @@ namespace BrireRa.Aeronautic
         public static void LiftCoefficient(VaporAirframe a, double alpha, double mach,
             out double potential, out double vortex)
         {
-            Polhamus(a, mach, out double cmuP, out double cmuV);
+            Polhamus(a, mach, out double kp, out double kv);
             double s = Math.Sin(alpha);
             double c = Math.Cos(alpha);
 
             // sin α · cos² α is odd in α, so negative α mirrors positive α.
-            potential = cmuP * s * c * c;
+            potential = kp * s * c * c;
 
             // A broken-down vortex still keeps 40% of its lift.
             double breakdown = 0.4 + 0.6 * BreakdownFraction(a, Math.Abs(alpha));
             // s·|s| keeps the sign of α, so the vortex term is odd in α like the potential term.
             // Using sin² would lift in the same direction for both signs.
-            vortex = cmuV * s * Math.Abs(s) * c * breakdown;
+            vortex = kv * s * Math.Abs(s) * c * breakdown;
         }
 
         public struct FlightState
@@ -280,14 +280,14 @@ namespace BrireRa.Aeronautic
             // M² is floored at 1e-6 to avoid dividing by zero at rest. Low Mach still gives a
             // large negative coefficient.
             double m2 = Math.Max(mach * mach, 1e-6);
-            double gamma = 1.4;
+            double gamma = Atmosphere.AirGamma;
             return 2.0 / (gamma * m2)
                    * (Math.Pow((2.0 + (gamma - 1.0) * m2) / (gamma + 1.0), gamma / (gamma - 1.0)) - 1.0);
         }
 
         public static double PressureRatio(double coefficient, double mach)
         {
-            return 1.0 + LeadingEdgeVortexSpan * mach * mach * coefficient;
+            return 1.0 + Atmosphere.AirGamma / 2.0 * mach * mach * coefficient;
         }
 
         /// <summary>Wing geometry reduced to the quantities the flow calculations

@@ -95,7 +95,7 @@ namespace BrireRa.Aeronautic
         /// <summary>
         /// 1/60 of a second.
         /// </summary>
-        public double ShutterS = 0.016666666666666666;
+        public double ShutterS = 1.0 / 60.0;
 
         public double Anisotropy = 0.75;
 

@@ -414,7 +414,7 @@ namespace BrireRa.Aeronautic
                 // A step counts as swept when it runs aft at least RopeSweepDeg per outward step.
                 // The outward change is floored so a step with no outward growth counts as fully
                 // swept. Example: 0.5 m aft for 0.2 m out gives 68°.
-                if (Math.Atan2(step, Math.Max((double)(path.ReachM[i] - path.ReachM[i - 1]), ReferenceDropletM)) >= RopeSweepDeg * Degree)
+                if (Math.Atan2(step, Math.Max(path.ReachM[i] - path.ReachM[i - 1], ReferenceDropletM)) >= RopeSweepDeg * Degree)
                     walk = i * step;
             }
             return walk;
@@ -431,9 +431,9 @@ namespace BrireRa.Aeronautic
             f.RopeStartM = Math.Max(f.EdgeRopeWalkM - ropeLength, 0);
             double spanM, surfaceM, reachM;
             EdgeAt(path, f.RopeStartM / Math.Max(f.EdgeLengthM, 0.001), out spanM, out surfaceM, out reachM);
-            // Path spans sit at root + 0.7·reach. Subtracting (RopeOut - MaxBias)·reach puts the
-            // rope at root + RopeOut·reach only while MaxBias equals that 0.7.
-            f.RopeSpanM = spanM + (RopeOut - MaxBias) * reachM;
+            // Path spans sit at root + LeadingEdgeVortexSpan·reach, so adding
+            // (RopeOut - LeadingEdgeVortexSpan)·reach puts the rope at root + RopeOut·reach.
+            f.RopeSpanM = spanM + (RopeOut - Aerodynamics.LeadingEdgeVortexSpan) * reachM;
             if (f.EdgeRopeWalkM <= 0)
                 f.RopeSpanM = Math.Max(f.RopeSpanM, f.BodyRadiusM + f.EdgeRopeM);
             f.RopeSlopeY = f.EdgeRopeFlare;
@@ -604,7 +604,7 @@ namespace BrireRa.Aeronautic
                 }
                 // The vortex sits at 70% of the reach. Example: root 1 m and reach 2 m give a span
                 // of 2.4 m.
-                double span = root + 0.7 * reach;
+                double span = root + Aerodynamics.LeadingEdgeVortexSpan * reach;
                 WingShape.Station station = shape.At(span);
                 path.SpanM[i] = (float)span;
                 double surface = station.MidM + EdgeSurface * station.Thickness * station.ChordM;
@@ -647,7 +647,7 @@ namespace BrireRa.Aeronautic
             if (covered)
                 sheet *= 1 - 0.55 * (1 - cover.CraftFlat) * (1 - Smoothstep(f.RootSpanM, f.RootSpanM + 0.8, span)) * (1 - Smoothstep(0.15, 0.55, along));
             // Compressibility stretches the reach by at most 2.5×, since beta is floored at 0.4.
-            double reach = sheet * 0.1 * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), 0.4);
+            double reach = sheet * WingFieldHeight * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), WingHeightMinBeta);
             if (covered)
                 reach = RoundedRootReach(f, cover.CraftFlat, span, along, reach, cover.BodyRadiusM);
             double height = y - surface;
@@ -700,9 +700,9 @@ namespace BrireRa.Aeronautic
             double strake = StrakeRamp(f, x, span);
             if (covered)
                 strake += (1 - strake) * RoundedShoulder(cover.CraftFlat, cover.BodyRadiusM, f.RootSpanM, span, along);
-            double noseLength = Math.Min(0.3, 0.6 / chord);
-            double frontLength = Math.Min(0.45, 1 / chord);
-            double sheetReach = reach * Math.Min((along + 0.03) / noseLength, 1) * (covered ? 0.35 + 0.65 * Smoothstep(0, frontLength, along) : 1) * strake;
+            double noseLength = Math.Min(NoseReachChords, NoseBuildM / chord);
+            double frontLength = Math.Min(FrontGrowth, FrontBuildM / chord);
+            double sheetReach = reach * Math.Min((along + NoseRadius) / noseLength, 1) * (covered ? FrontShare + 0.65 * Smoothstep(0, frontLength, along) : 1) * strake;
             // Inboard of the root the reach drops to 40%, recovering over 1 m outboard.
             sheetReach *= 1 - 0.6 * (1 - Smoothstep(f.RootSpanM, f.RootSpanM + 1, span));
             double spread = height / f.SemispanM;
@@ -783,7 +783,7 @@ namespace BrireRa.Aeronautic
         // The largest pressure deficit the flow can reach before the local Mach number hits MaxLocalMach.
         public static double MostDeficit(double mach)
         {
-            const double gamma = 1.4;
+            const double gamma = Atmosphere.AirGamma;
             double half = (gamma - 1) / 2;
             // Isentropic ratio with gamma 1.4. It is 0 when mach equals MaxLocalMach. Example:
             // Mach 0.8 gives 1 - (1.128/1.392)^3.5 ≈ 0.52.
@@ -955,14 +955,14 @@ namespace BrireRa.Aeronautic
             double xi = (x - leading) / chord;
             double along = Math.Min(Math.Max(xi, 0), 1);
             // Mean line with 0.12 chord of camber height at mid-chord, twice KspCanardThickness.
-            double surface = f.CanardRootHeightM + (f.CanardTipHeightM - f.CanardRootHeightM) * share + 0.12 * chord * along * (1 - along);
+            double surface = f.CanardRootHeightM + (f.CanardTipHeightM - f.CanardRootHeightM) * share + 2 * KspCanardThickness * chord * along * (1 - along);
             double height = y - surface;
             if (height < 0)
                 return 0;
             double mach = f.NormalMach;
             double section = f.CanardSection * SideLoading(f, z);
             double lift = Smoothstep(0, 0.04, height);
-            double reach = 0.7 * 0.1 * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), 0.4);
+            double reach = 0.7 * WingFieldHeight * f.ReachScale * Math.Min(chord, f.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(mach), WingHeightMinBeta);
             if (g.Shape.Cover != null)
             {
                 double noseCp = NormalCoefficient(0.1, section, KspCanardThickness, f, mach);
@@ -1009,7 +1009,7 @@ namespace BrireRa.Aeronautic
             int tip = 63;
             double sweepFactor = Math.Pow(Math.Cos(Aerodynamics.SweepAt(airframe, 0.5)), 2);
             double area = Aerodynamics.PlanformOf(airframe).AreaM2;
-            double vortexK = air.DensityKgPerM3 / (78.95683520871486 * air.PressurePa);
+            double vortexK = air.DensityKgPerM3 / (8 * Math.PI * Math.PI * air.PressurePa);
             double saturation = MoistCondensation.CondensingDeficit(air, MoistCondensation.Moistest(air, look.HumiditySpread));
             SecondarySurface second = shape.Secondary;
             // A canard carries 1.2× its area share and a tail 0.15×, capped at 0.4. Only a canard
@@ -1024,7 +1024,7 @@ namespace BrireRa.Aeronautic
             double core = airframe.TipCoreRadius * span;
             double tipCirculation = airframe.TipCoreShare * circulation;
             double growth = 0.0008 * circulation / speed;
-            double descent = circulation / (4.934802200544679 * span) / speed;
+            double descent = circulation / (2 * Math.PI * Aerodynamics.VortexSpacing * span) / speed;
             double secondCore = airframe.TipCoreRadius * secondSpan;
             // Example: span 10 m, area 30 m², CL 0.5 give 1.87 spans, or 18.7 m of roll-up.
             double rollupSpans = Math.Min(Math.Max(RollupCoefficient * (span * span) / Math.Max(area, 0.001) / Math.Max(Math.Abs(state.LiftCoefficient), 0.001), RollupSpansMin), RollupSpansMax);
@@ -1054,7 +1054,7 @@ namespace BrireRa.Aeronautic
                     }
                 }
                 // A foremost edge under 0.3 m ahead of the root does not count as a strake.
-                if (rootLeading - rootForemost < 0.3)
+                if (rootLeading - rootForemost < LerxMinM)
                     edgeRoot = shape.RootSpanM;
             }
             double apex = shape.At(edgeRoot).LeadingM;
@@ -1080,7 +1080,7 @@ namespace BrireRa.Aeronautic
                 }
                 // An exposed edge found well outboard does not override a strake already found
                 // inboard.
-                if (edgeExposed && foundRoot < shape.RootSpanM && edgeRoot > shape.RootSpanM + 0.4)
+                if (edgeExposed && foundRoot < shape.RootSpanM && edgeRoot > shape.RootSpanM + LerxJumpM)
                 {
                     edgeRoot = foundRoot;
                     apex = foundApex;
@@ -1092,7 +1092,7 @@ namespace BrireRa.Aeronautic
             }
             double edgeLength = Math.Max(edgeShape.LeadingM[tip] - apex, 0);
             EdgePath path = CachedEdgePath(edgeShape, apex, edgeLength, edgeRoot);
-            double tipChord = Math.Max((double)shape.ChordM[tip], 0.001);
+            double tipChord = Math.Max(shape.ChordM[tip], 0.001);
             double secondTipChord = second != null ? second.TipChordM : 0;
 
             // Reused field: everything it carries forward is overwritten below, and the bounds
@@ -1105,8 +1105,8 @@ namespace BrireRa.Aeronautic
             field.CosAlpha = Math.Cos(flowAlpha) * Math.Cos(flowBeta);
             field.SinAlpha = Math.Sin(flowAlpha) * Math.Cos(flowBeta);
             field.FlowZ = -Math.Sin(flowBeta);
-            field.RollBias = Math.Min(Math.Max(flight.RollRateRadPerS * semispan / (speed * Math.Max(Math.Abs(alpha), 0.03490658503988659)), -0.7), MaxBias);
-            field.SlipBias = Math.Min(Math.Max(2 * sideslip * Math.Tan(airframe.LeadingEdgeSweepRad), -0.7), MaxBias);
+            field.RollBias = Math.Min(Math.Max(flight.RollRateRadPerS * semispan / (speed * Math.Max(Math.Abs(alpha), 2 * Degree)), -MaxBias), MaxBias);
+            field.SlipBias = Math.Min(Math.Max(2 * sideslip * Math.Tan(airframe.LeadingEdgeSweepRad), -MaxBias), MaxBias);
             field.VortexK = vortexK;
             field.SaturationDeficit = saturation;
             field.SemispanM = semispan;
@@ -1118,7 +1118,7 @@ namespace BrireRa.Aeronautic
             field.TipLeadingM = shape.LeadingM[tip];
             field.TipChordM = tipChord;
             field.TipHeightM = shape.MidM[tip];
-            field.Separation = Math.Min(Math.Max(airframe.LeadingEdgeSharpness, 0), 1) * Smoothstep(0.05235987755982989, 0.13962634015954636, Math.Abs(alpha));
+            field.Separation = Math.Min(Math.Max(airframe.LeadingEdgeSharpness, 0), 1) * Smoothstep(3 * Degree, 8 * Degree, Math.Abs(alpha));
             field.SectionLiftM = Math.Max(state.PotentialLiftCoefficient, 0) * (area / span) * (1 - Math.Min(Math.Max(flight.SheetCut, 0), 1));
             field.ReachChordM = Math.Max(area / span, TipStartCore);
             double reachScale = 1;
@@ -1151,7 +1151,7 @@ namespace BrireRa.Aeronautic
             field.SecondStart2M2 = Math.Min(Math.Pow(TipStartCore * secondTipChord, 2), secondCore * secondCore);
             field.SecondRollupM = rollupSpans * secondSpan;
             field.SecondGrowthM = 0.0008 * secondCirculation / speed;
-            field.SecondDescent = secondCirculation / (4.934802200544679 * secondSpan) / speed;
+            field.SecondDescent = secondCirculation / (2 * Math.PI * Aerodynamics.VortexSpacing * secondSpan) / speed;
             field.SecondReachM = 0;
             field.SecondBoundM = 0;
             field.SecondSpacingM = 1;
@@ -1159,7 +1159,7 @@ namespace BrireRa.Aeronautic
             field.StrakeApexM = strakeApex;
             field.StrakeEndM = strakeEnd;
             field.ForeEnabled = 0;
-            if (shape.Canard == null && shape.Cover != null && shape.Cover.RawTop != null && strakeEnd - strakeApex > 0.3)
+            if (shape.Canard == null && shape.Cover != null && shape.Cover.RawTop != null && strakeEnd - strakeApex > LerxMinM)
             {
                 // A forebody standing well over the wing root shields the sheet in front of it.
                 double roof = -10000;
@@ -1196,13 +1196,13 @@ namespace BrireRa.Aeronautic
             field.RopeGain01 = Math.Min(Math.Max(flight.RopeGain / RopeGainRef, 0), 1);
             field.EdgeRopeDeficit = field.EdgeRopeM > 0 ? flight.RopeGain * saturation : 0;
             field.EdgeRopeWalkM = RopeWalk(path, edgeLength, shape.SemispanM - edgeRoot);
-            double ropeOnset = Smoothstep(0.2617993877991494, 0.6108652381980153, flowAlpha);
-            double ropeStretch = 1 + RopeLoadStretch * Smoothstep(0.08726646259971647, 0.5235987755982988, flowAlpha);
+            double ropeOnset = Smoothstep(15 * Degree, 35 * Degree, flowAlpha);
+            double ropeStretch = 1 + RopeLoadStretch * Smoothstep(5 * Degree, 30 * Degree, flowAlpha);
             // A walking rope runs just short of the walk; otherwise it is a root chord shortened
             // by up to 25% at onset. Either is stretched up to 2.5× with load.
             field.EdgeRopeLengthM = field.EdgeRopeM <= 0 ? 0
                 : (field.EdgeRopeWalkM > 0 ? 0.98 * field.EdgeRopeWalkM : RopeChords * shape.At(shape.RootSpanM).ChordM * (1 - RopeBurstShare * ropeOnset)) * ropeStretch * RopeLengthScale;
-            field.EdgeRopeFlare = Math.Tan(Math.Min(RopeFlareShare * Math.Max(flowAlpha, 0), 0.05235987755982988));
+            field.EdgeRopeFlare = Math.Tan(Math.Min(RopeFlareShare * Math.Max(flowAlpha, 0), RopeFlareDeg * Math.PI / 180.0));
             field.EdgeTrailM = Math.Max(edgeLength * 0.6, field.EdgeRopeM > 0 ? field.EdgeRopeWalkM + 4 * (field.EdgeRopeWalkM > 0 ? RopeBreak : RopeTrail) * field.EdgeRopeLengthM - edgeLength : 0);
             field.WingBoundM = 0;
             // Example: 250 m/s and 2 µm droplets give 3 m.
@@ -1267,7 +1267,7 @@ namespace BrireRa.Aeronautic
                     continue;
                 double chord = shape.ChordM[i];
                 double halfThickness = shape.Thickness[i] * chord * 0.5;
-                front = Math.Min(front, (double)shape.LeadingM[i]);
+                front = Math.Min(front, shape.LeadingM[i]);
                 back = Math.Max(back, shape.LeadingM[i] + chord);
                 bottom = Math.Min(bottom, shape.MidM[i] - halfThickness);
                 top = Math.Max(top, shape.MidM[i] + halfThickness);
@@ -1337,7 +1337,7 @@ namespace BrireRa.Aeronautic
             for (int i = 1; i < 64; i++)
             {
                 double along = i / 63.0 * edgeLength;
-                edgeSpread = Math.Max(edgeSpread, along / Math.Max((double)path.ReachM[i], 0.001));
+                edgeSpread = Math.Max(edgeSpread, along / Math.Max(path.ReachM[i], 0.001));
             }
             double sideMax = Math.Max(SideLoading(field, semispan), SideLoading(field, -semispan));
             double edgeCirculation = field.EdgeGradient * sideMax * edgeSpread / Math.Max(field.EdgeCore, 0.001);
@@ -1358,7 +1358,7 @@ namespace BrireRa.Aeronautic
                 double trail = field.EdgeTrailM;
                 double highest = double.NegativeInfinity;
                 for (int i = 0; i < 64; i++)
-                    highest = Math.Max(highest, (double)path.SurfaceM[i]);
+                    highest = Math.Max(highest, path.SurfaceM[i]);
                 double edgeTop = highest + field.EdgeHeight * tipReach + trail * (field.SinAlpha / Math.Max(field.CosAlpha, 0.1)) + field.EdgeRopeFlare * field.EdgeRopeLengthM / 2;
                 double edgeSide = semispan;
                 if (field.EdgeRopeM > 0)
@@ -1387,7 +1387,7 @@ namespace BrireRa.Aeronautic
             }
             if (threshold < 1 && wingPeak > threshold && !double.IsInfinity(front) && !double.IsNaN(front))
             {
-                double wingReach = 0.1 * field.ReachScale * Math.Min(widest, field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), 0.4);
+                double wingReach = WingFieldHeight * field.ReachScale * Math.Min(widest, field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                 field.WingBoundM = wingReach * WingCover.ProfileTop(wingPeak / threshold, shape.Cover != null) * 1.1 + TipStartCore;
                 Union(ref visible, low, high,
                     front - TipStartCore * widest - (shape.Cover != null ? shape.Cover.FrontM : 0),
@@ -1405,14 +1405,14 @@ namespace BrireRa.Aeronautic
                 double canardPeak = CappedDeficit(-0.7 * field.NormalMach * field.NormalMach * canardCp, field.NormalMach);
                 if (threshold < 1 && canardPeak > threshold)
                 {
-                    double canardReach = 0.7 * 0.1 * field.ReachScale * Math.Min(Math.Max(field.CanardRootChordM, field.CanardTipChordM), field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), 0.4);
+                    double canardReach = 0.7 * WingFieldHeight * field.ReachScale * Math.Min(Math.Max(field.CanardRootChordM, field.CanardTipChordM), field.ReachChordM) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                     field.CanardBoundM = canardReach * WingCover.ProfileTop(canardPeak / threshold, true) * 1.1 + TipStartCore;
                     double canardFront = Math.Min(field.CanardRootLeadingM, field.CanardTipLeadingM);
                     double canardBack = Math.Max(field.CanardRootLeadingM + field.CanardRootChordM, field.CanardTipLeadingM + field.CanardTipChordM);
                     for (int i = 0; i < 64; i++)
                     {
                         if (shape.StationSpan(i) <= field.CanardSemispanM + 1.2)
-                            canardBack = Math.Max(canardBack, (double)shape.LeadingM[i]);
+                            canardBack = Math.Max(canardBack, shape.LeadingM[i]);
                     }
                     double canardCover = shape.Cover != null ? 1.2 : 0;
                     double canardBottom = Math.Min(field.CanardRootHeightM, field.CanardTipHeightM) - 0.1;
@@ -1440,7 +1440,7 @@ namespace BrireRa.Aeronautic
                 double sampleY = bodyRoot.MidM + 2 * bodyRoot.Thickness * bodyRoot.ChordM * 0.09 + 0.001;
                 // Removes the body-cover growth applied earlier.
                 double baseChord = field.ReachChordM / (1 + (WingCover.ReachGrowth - 1) * field.BodyCover);
-                field.BodyReachM = WingCover.BodyReach * 0.1 * field.ReachScale * Math.Min(bodyRoot.ChordM, baseChord) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), 0.4);
+                field.BodyReachM = WingCover.BodyReach * WingFieldHeight * field.ReachScale * Math.Min(bodyRoot.ChordM, baseChord) / Math.Max(Aerodynamics.CompressibilityBeta(field.NormalMach), WingHeightMinBeta);
                 field.BodyDeficitAtSurface = WingCover.BodyStrength * WingDeficit(result, sampleX, sampleY, shape.RootSpanM) * field.BodyCover * cover.CraftFlat;
                 if (threshold < 1 && field.BodyDeficitAtSurface > threshold)
                 {
@@ -1465,7 +1465,7 @@ namespace BrireRa.Aeronautic
             field.ConeShockWidth = 0.3 - 0.29 * coneOnset;
             // 0.37 takes the shock from ConeShockSubsonic to ConeShockSonic by Mach 1.01. It
             // reaches ConeShockSupersonic by 1.06.
-            field.ConeShock = ConeShockSubsonic + 0.37 * Smoothstep(critical, 1.01, mach) + (ConeShockSupersonic - ConeShockSonic) * Smoothstep(1, 1.06, mach);
+            field.ConeShock = ConeShockSubsonic + (ConeShockSonic - ConeShockSubsonic) * Smoothstep(critical, 1.01, mach) + (ConeShockSupersonic - ConeShockSonic) * Smoothstep(1, 1.06, mach);
             double conePeak = 0;
             for (int i = 1; i < 40; i++)
             {
@@ -1555,7 +1555,7 @@ namespace BrireRa.Aeronautic
                 WingBeta = normalBeta,
                 WingKt = normalMach * normalMach / (2 * (1 + normalBeta)),
                 WingCap = MostDeficit(normalMach),
-                WingReach = 0.1 * f.ReachScale / Math.Max(normalBeta, 0.4),
+                WingReach = WingFieldHeight * f.ReachScale / Math.Max(normalBeta, WingHeightMinBeta),
                 WingTravel = ShockTravel * Smoothstep(0.75, 1, normalMach),
                 WingSupersonic = normalMach >= 1 ? 1 : 0,
                 ConeScale = 0.7 * mach * mach,
