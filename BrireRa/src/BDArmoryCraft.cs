@@ -25,8 +25,7 @@ namespace BrireRa
             foreach (Part p in vessel.parts)
             {
                 if (p == null) continue;
-                bool armed = Has(p, MissileModules);
-                if (armed) missile = true;
+                if (Has(p, MissileModules)) missile = true;
                 else if (p.Modules.Contains("ModuleCommand")) return false;
             }
             return missile;

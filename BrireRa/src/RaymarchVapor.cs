@@ -212,9 +212,9 @@ namespace BrireRa
             // Published on every call, before the swing-fix check, so the residual shows even with
             // the gate off.
             PoseDriftNow = poseResidual;
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             if (!SwingFix) { poseDriftSince = -1; return false; }
-            // Right after an apply, the smaller follow floor counts at once: 0.05 m of residual
+            // Right after an apply, the smaller follow floor counts at once: 0.03 m of residual
             // within 0.4 s of the apply is enough, with no hold.
             if (now - lastApplyTime < PoseFollowS && poseResidual >= PoseFollowM) return true;
             // Outside that window the residual must reach 0.1 m and stay there for 0.05 s;
@@ -229,7 +229,7 @@ namespace BrireRa
         // quarter of the craft's length. Compared against what the first
         // build had rather than against one good wing: a vessel that begins
         // life with a folded wing and unfolds it has to keep the unfolded one.
-        double LostSide(List<SurfacePolygon> surfaces, double noseX, double tailX)
+        double SideToKeep(List<SurfacePolygon> surfaces, double noseX, double tailX)
         {
             // mid lies three quarters of the way from nose to tail. With the nose at −10 m and the
             // tail at 10 m, mid is 5 m, and outlines whose mean X is past it are skipped.
@@ -261,7 +261,7 @@ namespace BrireRa
         void Remeasure(Vessel v)
         {
             pendingMoved = poseResidual;
-            pendingStart = UnityEngine.Time.time;
+            pendingStart = Time.time;
             remeasuring = true;
             try { Measure(v, true); }
             catch (Exception e) { pending = null; Debug.Log("[VORTEX] wing vapor: raymarch remeasure failed: " + e.Message); }
@@ -275,7 +275,7 @@ namespace BrireRa
             // With shapes 0.1 s apart and 0.05 s elapsed, k = 0.5, so a leading edge that moved
             // 0.2 m is pushed on by 0.1 m. Elapsed time is capped at 0.25 s, and shapes under 0.02
             // s apart give k = 0.
-            float k = dt > 0.02f ? Mathf.Min(UnityEngine.Time.time - lastShapeAt, CarryMaxS) / dt : 0f;
+            float k = dt > 0.02f ? Mathf.Min(Time.time - lastShapeAt, CarryMaxS) / dt : 0f;
             // The shape arrays are read as 64 spanwise stations, so LeadingM, ChordM and MidM must
             // hold at least that many.
             int n = 64;
@@ -313,7 +313,7 @@ namespace BrireRa
                 // The offset decays with a 0.06 s time constant: at 60 fps each frame keeps
                 // exp(−0.0167 / 0.06) ≈ 0.76 of it. Once it is below 2 mm everywhere it is
                 // dropped.
-                float decay = Mathf.Exp(-UnityEngine.Time.deltaTime / CarryBlendS), max = 0f;
+                float decay = Mathf.Exp(-Time.deltaTime / CarryBlendS), max = 0f;
                 for (int i = 0; i < n; i++)
                 {
                     L[i] += offL[i]; C[i] = Mathf.Max(C[i] + offC[i], 0.05f); M[i] += offM[i];
@@ -349,7 +349,7 @@ namespace BrireRa
             finally { remeasuring = false; }
             if (VortexLiftVaporAddon.Verbose)
                 Debug.Log(string.Format("[VORTEX] wing vapor: wings moved {0:F2} m off the measured pose, airframe again {1:F0} ms later; main thread {2:F1} ms (read {3:F1}: outlines {4:F1}, body {5:F1}, meshes {6:F1}; apply {7:F1}), worker {8:F0} ms (airframe {9:F0} incl. flatten {10:F0}, cover {11:F0}, size {12:F0}, body {13:F0}, prepare {14:F0}) for {15}",
-                    pendingMoved, (UnityEngine.Time.time - pendingStart) * 1000, j.MainMs + w.Elapsed.TotalMilliseconds, j.MainMs, j.OutlineMs, j.BodyMs, j.MeshMs, w.Elapsed.TotalMilliseconds,
+                    pendingMoved, (Time.time - pendingStart) * 1000, j.MainMs + w.Elapsed.TotalMilliseconds, j.MainMs, j.OutlineMs, j.BodyMs, j.MeshMs, w.Elapsed.TotalMilliseconds,
                     j.BuildMs + j.CoverMs + j.FinishMs, j.BuildMs, j.FlattenMs, j.CoverMs, j.SizeMs, j.BodyBuildMs, j.PrepareMs, j.V.vesselName));
         }
         // Debris and the like the game keeps alive: those vessel types, or
@@ -378,17 +378,17 @@ namespace BrireRa
             this.reachScale = reachScale;
             // Only this frame's camera callbacks draw, so a stale request
             // never does.
-            requestedFrame = UnityEngine.Time.frameCount;
+            requestedFrame = Time.frameCount;
             if (!hooked) { Camera.onPreCull += OnPreCull; hooked = true; }
         }
         void OnPreCull(Camera cam)
         {
             // Draws only for a request made this same frame.
-            if (requestedFrame != UnityEngine.Time.frameCount || vessel == null || vessel.rootPart == null) return;
+            if (requestedFrame != Time.frameCount || vessel == null || vessel.rootPart == null) return;
             var main = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : null;
             if (cam != main) return;       // draws only under the main flight camera
-            if (steppedFrame == UnityEngine.Time.frameCount) return;
-            steppedFrame = UnityEngine.Time.frameCount;   // one step per frame whatever the draw count is
+            if (steppedFrame == Time.frameCount) return;
+            steppedFrame = Time.frameCount;   // one step per frame whatever the draw count is
             var input = Inputs();
             driver.MaxSteps = VaporQuality.MaxSteps(3);
             driver.Effects.TipVortices = false;
@@ -426,10 +426,9 @@ namespace BrireRa
                 var d = (Vector3)(body.position - vessel.CoMD);
                 sun = d.normalized;
             }
-            Quaternion twist;
             MeasureFlex(t.position, q);
             // A zero turn becomes identity rather than a rotation about a zero axis.
-            twist = flexTurn == Vector3.zero ? Quaternion.identity : Quaternion.AngleAxis(flexTurn.magnitude * Mathf.Rad2Deg, flexTurn);
+            Quaternion twist = flexTurn == Vector3.zero ? Quaternion.identity : Quaternion.AngleAxis(flexTurn.magnitude * Mathf.Rad2Deg, flexTurn);
             return new VaporFrameInput
             {
                 Position = t.position + q * flexShift, Attitude = q * twist,
@@ -447,10 +446,10 @@ namespace BrireRa
         {
             // Every callback's own delta, unfiltered: pauses and speed-ups are
             // the game's time and are meant to show.
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             // The first step after a rebuild has no earlier step time, so it uses the frame's
             // delta.
-            float dt = lastStepTime < 0 ? UnityEngine.Time.deltaTime : now - lastStepTime;
+            float dt = lastStepTime < 0 ? Time.deltaTime : now - lastStepTime;
             lastStepTime = now;
             return dt;
         }
@@ -461,7 +460,7 @@ namespace BrireRa
         {
             var shape = driver != null ? driver.Shape : null;
             if (shape == null || flexParts.Count < 8 || vessel.LandedOrSplashed) { wingFlex = Vector2.zero; flexShift = flexTurn = Vector3.zero; return; }
-            var toClean = Quaternion.Inverse(attitude);
+            var toCanonical = Quaternion.Inverse(attitude);
             var centre = Vector3.zero;
             for (int i = 0; i < flexRest.Count; i++) centre += flexRest[i];
             centre /= flexRest.Count;
@@ -478,7 +477,7 @@ namespace BrireRa
                 // Displacement of each measured point from where it sat at the measure, in
                 // airframe axes: the part's current world point is taken back through the wake's
                 // inverse attitude, then the rest position is subtracted.
-                var cur = toClean * (flexParts[i].transform.TransformPoint(flexLocal[i]) - origin) - restPt;
+                var cur = toCanonical * (flexParts[i].transform.TransformPoint(flexLocal[i]) - origin) - restPt;
                 // Distance outboard of the wing root, zero inside it, so the bend moves only
                 // points out on the wing.
                 double past = Math.Max(Math.Abs(restPt.z) - shape.RootSpanM, 0.0);
@@ -508,7 +507,7 @@ namespace BrireRa
             if (!Solve(flexNormal, flexRight, flexFit)) return;
             // Measured against the raw fit, before easing; PoseMoved compares it with the drift
             // thresholds.
-            poseResidual = FlexResidual(toClean, origin, centre);
+            poseResidual = FlexResidual(toCanonical, origin, centre);
             var twistT = new Vector3((float)flexFit[3], (float)flexFit[4], (float)flexFit[5]);
             // The turn was fitted about the points' centre; subtracting turn × centre restates the
             // shift about the root origin that Position uses.
@@ -526,10 +525,10 @@ namespace BrireRa
             { shiftT = Vector3.zero; twistT = Vector3.zero; }
             // Frame-rate-independent ease: at 60 fps, 1 − exp(−0.0167 / 0.08) ≈ 0.19 of the gap
             // closes each frame.
-            float a2 = 1 - Mathf.Exp(-UnityEngine.Time.deltaTime / FlexEaseS);
-            wingFlex = Vector2.Lerp(wingFlex, waveT, a2);
-            flexShift = Vector3.Lerp(flexShift, shiftT, a2);
-            flexTurn = Vector3.Lerp(flexTurn, twistT, a2);
+            float ease = 1 - Mathf.Exp(-Time.deltaTime / FlexEaseS);
+            wingFlex = Vector2.Lerp(wingFlex, waveT, ease);
+            flexShift = Vector3.Lerp(flexShift, shiftT, ease);
+            flexTurn = Vector3.Lerp(flexTurn, twistT, ease);
         }
         /// <summary>
         /// Evaluates the same model as the fit at each point and returns the worst miss in metres,
@@ -642,7 +641,7 @@ namespace BrireRa
                 // removed. In level flight the acceleration is about zero and g points down, so (0
                 // − (−9.81)) / 9.81 = 1 g. g is floored at 0.01 so that no gravity cannot divide
                 // by zero.
-                raw = found && weight > 0.001f ? load / weight : Vector3.Dot((Vector3)vessel.acceleration - g, up) / Mathf.Max(g.magnitude, FlexMinM);
+                raw = found && weight > 0.001f ? load / weight : Vector3.Dot((Vector3)vessel.acceleration - g, up) / Mathf.Max(g.magnitude, 0.01f);
             }
             return Mathf.Clamp(raw, -50f, 50f);  // a spike has no business here
         }
@@ -706,7 +705,7 @@ namespace BrireRa
                 // build fails, so the task ends with the job, and an exception inside it surfaces
                 // through Result into j.Error.
                 var fTask = Task.Run(() => { var w = Stopwatch.StartNew(); var f = Flatten(j.Meshes, j.ToCanonical, j.Origin); j.FlattenMs = w.Elapsed.TotalMilliseconds; return f; });
-                j.Ok = AirframeBuilder.Build(j.Surfaces, j.NoseX, j.TailX, j.Radius, j.Height, j.MassG, out j.Airframe, out j.Shape);
+                j.Ok = AirframeBuilder.Build(j.Surfaces, j.NoseX, j.TailX, j.Radius, j.Height, j.MassKg, out j.Airframe, out j.Shape);
                 j.BuildMs = Lap(sw);
                 // The meshes are released from the job once flattened.
                 var tris = fTask.Result; j.Meshes = null;
@@ -728,7 +727,7 @@ namespace BrireRa
         // for a remeasure, on a worker.
         bool Measure(Vessel v, bool background = false)
         {
-            var sw = Stopwatch.StartNew(); float at = UnityEngine.Time.time;
+            var sw = Stopwatch.StartNew(); float at = Time.time;
             var root = v.rootPart.transform;
             Vector3 c = Vector3.zero;
             // Mean part position, used only to tell which end of the long axis the command parts
@@ -739,33 +738,33 @@ namespace BrireRa
             // positions spread further along, with a 5% bias to forward. Spreads of 10 m forward
             // and 10.4 m up still choose forward, since 10 ≥ 9.88.
             Vector3 fwd = Spread(v, root.forward) >= 0.95f * Spread(v, root.up) ? Vector3.forward : Vector3.up;
-            float ext = 0f; int cmds = 0;
+            float commandLean = 0f; int cmds = 0;
             foreach (var p in v.parts)
             {
                 if (p.FindModuleImplementing<ModuleCommand>() == null) continue;
-                ext += Vector3.Dot(p.transform.position - c, root.TransformDirection(fwd));
+                commandLean += Vector3.Dot(p.transform.position - c, root.TransformDirection(fwd));
                 cmds++;
             }
             // Command parts lying behind the centre on average mean the axis points tail-first, so
             // it is reversed. With no command part the guess stands.
-            if (cmds > 0 && ext < 0) fwd = -fwd;
+            if (cmds > 0 && commandLean < 0) fwd = -fwd;
             Vector3 up = Vector3.Cross(fwd, Vector3.right).normalized;
             // Below 30 m/s counts as grounded, the same speed Prepare uses to leave a grounded
             // measure.
             bool grounded = v.LandedOrSplashed || v.srfSpeed < 30;
             // On the ground, up is turned to face the sky; in flight it comes from the frame as it
             // is.
-            bool upDown = grounded && Vector3.Dot(root.TransformDirection(up), (Vector3)v.upAxis) < 0;
-            if (upDown) up = -up;
-            var toCanonical = CanonicalFrame.FromAxes(fwd, up);
-            var frame = root.rotation * toCanonical;
+            bool flipped = grounded && Vector3.Dot(root.TransformDirection(up), v.upAxis) < 0;
+            if (flipped) up = -up;
+            var localFrame = CanonicalFrame.FromAxes(fwd, up);
+            var frame = root.rotation * localFrame;
             var inv = Quaternion.Inverse(frame);
             Vector3 origin = root.position, upNow = frame * Vector3.up;
-            var job = new MeasureJob { At = at, V = v, Frame = toCanonical, Grounded = grounded, Flipped = upDown };
-            lastMeasureTime = UnityEngine.Time.time;
+            var job = new MeasureJob { At = at, V = v, Frame = localFrame, Grounded = grounded, Flipped = flipped };
+            lastMeasureTime = Time.time;
             var stage = Stopwatch.StartNew();
             var outlines = new List<SurfacePolygon>();
-            var hulls = new List<Part>();
+            var owners = new List<Part>();
             var inHull = new HashSet<Part>();
             var aero = AeroState.Read(v, -upNow);
             foreach (var ps in aero)
@@ -779,7 +778,7 @@ namespace BrireRa
                 // = 0.7 m, so it is treated as body.
                 if (pf.thickness > BodyThickness * span) continue;   // a body part that wings hang off, not a wing
                 inHull.Add(ps.part);
-                var frame2 = box.Frame();
+                var boxFrame = box.Frame();
                 int hn = pf.hull.Length;
                 var poly = new SurfacePolygon
                 {
@@ -790,17 +789,17 @@ namespace BrireRa
                 // stay index-aligned, and only owned outlines add to them.
                 for (int k = 0; k < hn; k++)
                 {
-                    var w = frame2.ToWorld(pf.hull[k]);
+                    var w = boxFrame.ToWorld(pf.hull[k]);
                     var p = inv * (w - origin);   // root-local, the drawing frame's own reference
                     poly.X[k] = p.x; poly.Y[k] = p.y; poly.Z[k] = p.z;
                     job.FlexParts.Add(ps.part);
                     job.FlexLocal.Add(ps.part.transform.InverseTransformPoint(w));
                     job.FlexRest.Add(p);
                 }
-                poly.NormalY = Mathf.Abs(Vector3.Dot(frame2.n, upNow));
+                poly.NormalY = Mathf.Abs(Vector3.Dot(boxFrame.n, upNow));
                 outlines.Add(poly);
-                // hulls[i] owns outlines[i]; the flags appended below get no entry.
-                hulls.Add(ps.part);
+                // owners[i] owns outlines[i]; the flags appended below get no entry.
+                owners.Add(ps.part);
             }
             int flags = AddWingFlags(v, inHull, outlines, inv, origin);
             stageMs[0] = Lap(stage);
@@ -842,9 +841,9 @@ namespace BrireRa
             if (wsum > 0) height /= wsum;
             stageMs[1] = Lap(stage);
             job.OutlineMs = stageMs[0]; job.BodyMs = stageMs[1];
-            job.Surfaces = outlines; job.Owners = hulls; job.Flags = flags; job.Pods = cmds;
+            job.Surfaces = outlines; job.Owners = owners; job.Flags = flags; job.Pods = cmds;
             job.NoseX = noseX; job.TailX = tailX; job.Radius = radius; job.Height = height;
-            job.MassG = v.GetTotalMass() * 1000;
+            job.MassKg = v.GetTotalMass() * 1000;
             var msw = Stopwatch.StartNew(); job.Meshes = Triangles(v, inv); job.MeshMs = msw.Elapsed.TotalMilliseconds;
             job.ToCanonical = inv; job.Origin = origin;
             job.MainMs = sw.Elapsed.TotalMilliseconds;
@@ -889,9 +888,9 @@ namespace BrireRa
             poseResidual = 0f; poseDriftSince = -1; wingFlex = Vector2.zero; flexShift = flexTurn = Vector3.zero;
             stageMs[0] = job.MainMs; stageMs[1] = 0; stageMs[2] = job.BuildMs;
             stageMs[3] = job.CoverMs; stageMs[4] = job.FinishMs;
-            // LostSide's reference ratio belongs to one vessel; a different vessel starts over.
+            // SideToKeep's reference ratio belongs to one vessel; a different vessel starts over.
             if (ratioVessel != v) { ratioVessel = v; firstRatio = -1; }
-            double sideKeep = LostSide(polys, job.NoseX, job.TailX);
+            double sideKeep = SideToKeep(polys, job.NoseX, job.TailX);
             // On a remeasure a new side has to come out twice in a row before
             // it is taken.
             if (remeasuring && sideKeep != loggedSideKeep)
@@ -919,17 +918,15 @@ namespace BrireRa
                     if (UnderCanard(shape.Canard, polys[i])) CanardParts.Add(owners[i].flightID);
             }
             driver.SetAirframe(airframe, shape);
-            lastApplyTime = UnityEngine.Time.time;
+            lastApplyTime = Time.time;
             // Keep the pre-apply shape for co-moving carry blend.
-            bool comove = lastShape != null && remeasuring && System.Math.Abs(lastShape.SemispanM - shape.SemispanM) < 0.05
+            bool comove = lastShape != null && remeasuring && Math.Abs(lastShape.SemispanM - shape.SemispanM) < 0.05
                 && job.At - lastShapeAt < CarryMaxS;
             prevShape = comove ? lastShape : null; prevShapeAt = lastShapeAt;
             lastShape = shape; lastShapeAt = job.At;
             // Makes CarryShape capture, on its next call, the offset between what it showed and
             // the new shape.
             newMeasure = true;
-            int flags = job.Flags, pods = job.Pods;
-            bool grounded = job.Grounded;
             // Quiet remeasures stop here; the log below is for builds, or for every measure with
             // verbose logging.
             if (remeasuring && !VortexLiftVaporAddon.Verbose) return true;
@@ -938,18 +935,18 @@ namespace BrireRa
                     v.vesselName, airframe.SpanM, airframe.RootChordM) +
                 string.Format("tip chord {0:F1} m, sweep {1:F0} deg, root at {2:F2} m, ", airframe.TipChordM, airframe.LeadingEdgeSweepRad * 180 / Math.PI, airframe.RootSpanM) +
                 "secondary " + (shape.Secondary == null ? "none" : (shape.Secondary.IsCanard ? "canard" : "tail") + string.Format(" {0:F1} m", shape.Secondary.SemispanM * 2)) + ", " +
-                string.Format("body {0:F1} m x {1:F2} m, {2} outlines ({3} of them flags on a wing), ", airframe.FuselageLengthM, airframe.FuselageRadiusM, polys.Count, flags) +
-                "axes nose=" + (pods > 0 ? "pod" : "guess") + " up=" + (grounded ? "sky" : "frame"));
+                string.Format("body {0:F1} m x {1:F2} m, {2} outlines ({3} of them flags on a wing), ", airframe.FuselageLengthM, airframe.FuselageRadiusM, polys.Count, job.Flags) +
+                "axes nose=" + (job.Pods > 0 ? "pod" : "guess") + " up=" + (job.Grounded ? "sky" : "frame"));
             return true;
         }
         // Centroid inside the canard's span, and its chordwise station between
         // the canard's leading and trailing edges at that span, with a margin.
         static bool UnderCanard(SecondarySurface c, SurfacePolygon poly)
         {
-            double cx = 0, sum_z = 0;
-            for (int i = 0; i < poly.X.Length; i++) { cx += poly.X[i]; sum_z += Math.Abs(poly.Z[i]); }
-            cx /= poly.X.Length; sum_z /= poly.X.Length;
-            double t = (sum_z - c.RootSpanM) / Math.Max(c.SemispanM - c.RootSpanM, 1e-3);
+            double cx = 0, meanAbsZ = 0;
+            for (int i = 0; i < poly.X.Length; i++) { cx += poly.X[i]; meanAbsZ += Math.Abs(poly.Z[i]); }
+            cx /= poly.X.Length; meanAbsZ /= poly.X.Length;
+            double t = (meanAbsZ - c.RootSpanM) / Math.Max(c.SemispanM - c.RootSpanM, 1e-3);
             if (t < -0.2 || t > 1.05) return false;
             t = Math.Min(Math.Max(t, 0), 1);
             double leading = c.RootLeadingM + (c.TipLeadingM - c.RootLeadingM) * t;
@@ -1313,7 +1310,7 @@ namespace BrireRa
             public double TailX;
             public double Radius;
             public double Height;
-            public double MassG;
+            public double MassKg;
             public List<CraftMeshes.Raw> Meshes;
             public Quaternion ToCanonical;
             public Vector3 Origin;

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using BrireRa;
 
 namespace BrireRa
 {
@@ -34,17 +33,17 @@ namespace BrireRa
             {
                 // This resolves to Shaders/wingvapor-<plat>.bundle in the folder one level above
                 // the folder holding this assembly.
-                string dir = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+                string bundlePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(
                     System.IO.Path.Combine(System.IO.Path.GetDirectoryName(
                         typeof(VaporShaders).Assembly.Location), ".."),
                     System.IO.Path.Combine("Shaders", "wingvapor-" + plat + ".bundle")));
-                if (!System.IO.File.Exists(dir))
+                if (!System.IO.File.Exists(bundlePath))
                 {
-                    Debug.Log("[VORTEX] wing vapor: no shader bundle at " + dir);
+                    Debug.Log("[VORTEX] wing vapor: no shader bundle at " + bundlePath);
                     return;
                 }
-                AssetBundle bundle = AssetBundle.LoadFromFile(dir);
-                if (bundle == null) { Debug.Log("[VORTEX] wing vapor: could not load " + dir); return; }
+                AssetBundle bundle = AssetBundle.LoadFromFile(bundlePath);
+                if (bundle == null) { Debug.Log("[VORTEX] wing vapor: could not load " + bundlePath); return; }
                 foreach (Shader s in bundle.LoadAllAssets<Shader>())
                 {
                     Debug.Log("[VORTEX] wing vapor: shader " + s.name

@@ -60,9 +60,9 @@ namespace BrireRa
             foreach (Vessel v in wanted)
             {
                 if (v == null) continue;
-                RaymarchVapor array;
-                if (!drawn.TryGetValue(v, out array)) drawn[v] = array = new RaymarchVapor { Primary = false };
-                array.Request(v, Sunlight.Fraction(v), ModSettings.VaporScale,
+                RaymarchVapor vapor;
+                if (!drawn.TryGetValue(v, out vapor)) drawn[v] = vapor = new RaymarchVapor { Primary = false };
+                vapor.Request(v, Sunlight.Fraction(v), ModSettings.VaporScale,
                     Mathf.Max(ModSettings.SheetDepth, 0.1f));
             }
         }
@@ -99,7 +99,7 @@ namespace BrireRa
 
         void Clear()
         {
-            foreach (RaymarchVapor v in drawn.Values) v.Destroy();
+            foreach (RaymarchVapor vapor in drawn.Values) vapor.Destroy();
             drawn.Clear();
             wanted.Clear();
         }
