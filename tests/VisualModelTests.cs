@@ -27,7 +27,7 @@ public class VisualModelTests
     }).ToList();
 
     // A box mesh centred on its origin, x by y by z.
-    static Mesh Plate(float x, float y, float z)
+    static Mesh Box(float x, float y, float z)
     {
         var v = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) != 0 ? x / 2 : -x / 2, (i & 2) != 0 ? y / 2 : -y / 2, (i & 4) != 0 ? z / 2 : -z / 2)).ToArray();
         return new Mesh { vertices = v, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
@@ -36,7 +36,7 @@ public class VisualModelTests
     // A fuselage box 1.4 m wide (and 1.4 m tall unless given) from x -6 to 8 over the wing root, as triangle soup.
     static float[] Fuselage(float height = 1.4f)
     {
-        var m = Plate(14, height, 1.4f);
+        var m = Box(14, height, 1.4f);
         return m.triangles.SelectMany(i => new[] { m.vertices[i].x + 1, m.vertices[i].y, m.vertices[i].z }).ToArray();
     }
 
@@ -205,7 +205,7 @@ public class VisualModelTests
     {
         var v = NewVessel();
         // 2 m by 1 m plates, 0.1 m thick: B overlaps A's right half, C lies 1 m above A.
-        var parts = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }.Select(at => AddPart(v, at, Plate(2, 0.1f, 1))).ToList();
+        var parts = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }.Select(at => AddPart(v, at, Box(2, 0.1f, 1))).ToList();
         v.rootPart = parts[0];
         var boxes = parts.Select(AeroState.GetBox).ToList();
         PlanformOverlap.Compute(boxes.Select(b => b.planform).ToList(), boxes.Select(b => b.Frame()).ToList());
@@ -225,20 +225,20 @@ public class VisualModelTests
     {
         var v = NewVessel();
         v.transform.position = new Vector3(100, 0, 0);
-        var body = AddPart(v, new Vector3(3, 0, 1), Plate(2, 1, 1));
+        var body = AddPart(v, new Vector3(3, 0, 1), Box(2, 1, 1));
         var model = body.GetComponentsInChildren<MeshRenderer>()[0].transform;
         model.localScale = new Vector3(2, 1, 1);
         model.localRotation = Quaternion.AngleAxis(90, Vector3.up);
         // A part hung under the body's own transform: its renderer is its own, not the body's.
-        var child = AddPart(v, new Vector3(0, 0, -2), Plate(2, 1, 1), body.transform);
+        var child = AddPart(v, new Vector3(0, 0, -2), Box(2, 1, 1), body.transform);
         // A wing whose mesh is skinned (its model renderer has no mesh), with a missile hung under it.
         var wing = AddPart(v, new Vector3(0, 0, 4), null);
         wing.AddModule<ModuleLiftingSurface>();
         var skin = new GameObject("skin");
         skin.transform.parent = wing.transform;
         skin.transform.localScale = new Vector3(2, 2, 2);
-        skin.AddComponent<SkinnedMeshRenderer>().sharedMesh = Plate(2, 1, 1);
-        var store = AddPart(v, new Vector3(0, -0.5f, 4), Plate(2, 1, 1));
+        skin.AddComponent<SkinnedMeshRenderer>().sharedMesh = Box(2, 1, 1);
+        var store = AddPart(v, new Vector3(0, -0.5f, 4), Box(2, 1, 1));
         store.parent = wing;
         store.AddModule<PartModule>().moduleName = "MissileLauncher";
         // On the body: an engine plume, a disabled renderer, an unreadable mesh.
@@ -246,7 +246,7 @@ public class VisualModelTests
         {
             var go = new GameObject(kind);
             go.transform.parent = body.transform;
-            var mesh = Plate(1, 1, 1);
+            var mesh = Box(1, 1, 1);
             mesh.isReadable = kind != "unreadable";
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             var r = go.AddComponent<MeshRenderer>();

@@ -115,8 +115,7 @@ public class ConfigNode
             if (line == "{")
             {
                 if (pending == null) return null;
-                var n = stack.Peek().AddNode(pending);
-                stack.Push(n);
+                stack.Push(stack.Peek().AddNode(pending));
                 pending = null;
             }
             else if (line == "}")
@@ -213,7 +212,6 @@ public class CelestialBody : MonoBehaviour
 {
     public Vector3d position;
     public double atmDensityASL = 1.225;
-    public double gravity = 9.81;
 }
 
 public class Vessel : MonoBehaviour
@@ -250,9 +248,8 @@ public static class FlightGlobals
     public static Vector3d getGeeForceAtPosition(Vector3d pos)
     {
         var body = ActiveVessel != null ? ActiveVessel.mainBody : null;
-        double g = body != null ? body.gravity : 9.81;
         Vector3d down = body != null ? (body.position - pos).normalized : new Vector3d(0, -1, 0);
-        return down * g;
+        return down * 9.81;
     }
 }
 

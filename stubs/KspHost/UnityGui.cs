@@ -1,7 +1,6 @@
 // Stand-in for Unity's IMGUI (GUI, GUILayout, GUIStyle, GUISkin, Font, Screen) and Input. A window's
 // draw is recorded as text lines the host can print; the host can type into a text field or press a
 // button, and the control returns that on the next pass, as a user's input would.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

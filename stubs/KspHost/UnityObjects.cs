@@ -178,7 +178,7 @@ namespace UnityEngine
         {
             var s = transform.lossyScale;
             into.vertices = sharedMesh.vertices.Select(v => Vector3.Scale(s, v)).ToArray();
-            into.triangles = (int[])sharedMesh.triangles.Clone();
+            into.triangles = sharedMesh.triangles;
         }
     }
 
